@@ -4,22 +4,76 @@ using IxleRix.Tray;
 
 namespace IxleRix.Tests;
 
+/// <summary>IpcClient against a NamedPipeServerStream playing the service.</summary>
 public class IpcClientTests
 {
-    [Fact]
-    public async Task RequestGetsNextReply()
+    private static async Task<(NamedPipeServerStream server, StreamReader reader, StreamWriter writer, IpcClient client)> Connect()
     {
-        using var server = new NamedPipeServerStream(IpcClient.PipeName, PipeDirection.InOut, 1,
+        var server = new NamedPipeServerStream(IpcClient.PipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var waiting = server.WaitForConnectionAsync();
-        using var client = new IpcClient();
-        Assert.True(await client.ConnectAsync(TimeSpan.FromSeconds(3)));
+        var client = new IpcClient();
+        Assert.True(await client.ConnectAsync(TimeSpan.FromSeconds(5)));
         await waiting;
-        var reader = new StreamReader(server);
-        var writer = new StreamWriter(server) { AutoFlush = true };
-        var reply = client.RequestAsync(new JsonObject { ["cmd"] = "status" }, TimeSpan.FromSeconds(3));
-        Assert.Equal("status", JsonNode.Parse(await reader.ReadLineAsync())!["cmd"]!.GetValue<string>());
-        await writer.WriteLineAsync("{\"logged_in\":true}");
-        Assert.True((await reply)!["logged_in"]!.GetValue<bool>());
+        return (server, new StreamReader(server), new StreamWriter(server) { AutoFlush = true }, client);
+    }
+
+    [Fact]
+    public async Task RequestGetsNextReplyAndEventsNeverCountAsReply()
+    {
+        var (server, reader, writer, client) = await Connect();
+        using (server) using (client)
+        {
+            var events = new List<JsonObject>();
+            client.EventReceived += e => { lock (events) events.Add(e); };
+            var reply = client.RequestAsync(new JsonObject { ["cmd"] = "status" }, TimeSpan.FromSeconds(5));
+            Assert.Equal("status", JsonNode.Parse((await reader.ReadLineAsync())!)!["cmd"]!.GetValue<string>());
+            await writer.WriteLineAsync("{\"event\":\"update_ready\",\"versao\":\"2.0\"}");
+            await writer.WriteLineAsync("not json");
+            await writer.WriteLineAsync("{\"logged_in\":true}");
+            var r = await reply;
+            Assert.True(r!["logged_in"]!.GetValue<bool>());
+            lock (events) Assert.Equal("update_ready", Assert.Single(events)["event"]!.GetValue<string>());
+        }
+    }
+
+    [Fact]
+    public async Task RequestWithoutReplyTimesOutAndLateReplyIsDropped()
+    {
+        var (server, reader, writer, client) = await Connect();
+        using (server) using (client)
+        {
+            Assert.Null(await client.RequestAsync(new JsonObject { ["cmd"] = "a" }, TimeSpan.FromMilliseconds(300)));
+            await reader.ReadLineAsync();
+            await writer.WriteLineAsync("{\"late\":1}");
+            await Task.Delay(200);
+            var next = client.RequestAsync(new JsonObject { ["cmd"] = "b" }, TimeSpan.FromSeconds(5));
+            await reader.ReadLineAsync();
+            await writer.WriteLineAsync("{\"ok\":true}");
+            Assert.True((await next)!.ContainsKey("ok"));
+        }
+    }
+
+    [Fact]
+    public async Task ClosedServerDisconnectsAndRequestsReturnNull()
+    {
+        var (server, _, _, client) = await Connect();
+        using (client)
+        {
+            var changed = new TaskCompletionSource<bool>();
+            client.ConnectionChanged += () => { if (!client.Connected) changed.TrySetResult(true); };
+            server.Dispose();
+            Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(5000)));
+            Assert.False(client.Connected);
+            Assert.Null(await client.RequestAsync(new JsonObject { ["cmd"] = "status" }, TimeSpan.FromSeconds(1)));
+        }
+    }
+
+    [Fact]
+    public async Task ConnectWithoutServerFails()
+    {
+        using var client = new IpcClient();
+        Assert.False(await client.ConnectAsync(TimeSpan.FromMilliseconds(300)));
+        Assert.Null(await client.RequestAsync(new JsonObject { ["cmd"] = "status" }, TimeSpan.FromSeconds(1)));
     }
 }
