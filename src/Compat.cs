@@ -53,4 +53,19 @@ static class Compat
         }
         return list;
     }
+
+    // HttpContent.ReadAsByteArrayAsync com token (.NET 5+): desiste quando o token cancela.
+    extension(System.Net.Http.HttpContent content)
+    {
+        public async Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct)
+        {
+            ct.ThrowIfCancellationRequested();
+            var read = content.ReadAsByteArrayAsync();
+            var cancelled = new TaskCompletionSource<bool>();
+            using (ct.Register(() => cancelled.TrySetResult(true)))
+                if (await Task.WhenAny(read, cancelled.Task) != read)
+                    throw new OperationCanceledException(ct);
+            return await read;
+        }
+    }
 }
