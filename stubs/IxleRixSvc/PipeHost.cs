@@ -50,11 +50,21 @@ public sealed class PipeHost : IDisposable
                 try { request = JsonNode.Parse(line) as JsonObject; } catch { continue; }
                 if (request is null) continue;
                 JsonObject reply = handle(request);
-                lock (writer) writer.WriteLine(reply.ToJsonString());
+                lock (pipe) writer.WriteLine(reply.ToJsonString());
             }
         }
         catch { }
         finally { Drop(pipe); }
+    }
+
+    /// <summary>Envia um evento (linha JSON com "event") a todos os clientes conectados.</summary>
+    public void Broadcast(JsonObject evt)
+    {
+        byte[] line = new UTF8Encoding(false).GetBytes(evt.ToJsonString() + "\n");
+        Stream[] all;
+        lock (open) all = open.ToArray();
+        foreach (var pipe in all.OfType<NamedPipeServerStream>().Where(p => p.IsConnected))
+            try { lock (pipe) { pipe.Write(line, 0, line.Length); pipe.Flush(); } } catch { }
     }
 
     private void Drop(Stream pipe)
