@@ -53,7 +53,8 @@ namespace SIPSorcery.Media
         SrtpContext? receiveSrtp;
         string? remoteKey;
         Socket? socket;
-        bool started, closed;
+        bool started;
+        volatile bool closed;
         IPEndPoint? remote;
         bool remoteNull;   // c=0.0.0.0
         int audioType = -1, eventType = -1;
