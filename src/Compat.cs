@@ -1,4 +1,7 @@
+// LogicalToDeviceUnits(n) chamado sem receptor de dentro de um controle (membros de extensão pedem um).
+global using static IxleRix.Compat;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace IxleRix;
 
@@ -52,5 +55,68 @@ static class Compat
             catch { }
         }
         return list;
+    }
+
+    // Control.LogicalToDeviceUnits: unidades de 96 DPI para pixels no DPI do controle.
+    extension(Control control)
+    {
+        public int LogicalToDeviceUnits(int value)
+        {
+            if (!control.IsHandleCreated) return LogicalToDeviceUnits(value);
+            using var g = control.CreateGraphics();
+            return (int)Math.Round(value * g.DpiX / 96f);
+        }
+    }
+
+    /// <summary>A mesma conversão no DPI da tela, que no Mono é o de todo controle.</summary>
+    public static int LogicalToDeviceUnits(int value)
+    {
+        using var g = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(value * g.DpiX / 96f);
+    }
+
+    // TextBox.PlaceholderText: a dica em cinza por cima da caixa enquanto ela está vazia.
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => Hints.TryGetValue(box, out var hint) ? hint.Text : "";
+            set
+            {
+                if (!Hints.TryGetValue(box, out var hint))
+                {
+                    hint = new Label { AutoSize = true, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    hint.Click += (_, _) => box.Focus();
+                    box.Controls.Add(hint);
+                    box.TextChanged += (_, _) => PlaceHint(box, hint);
+                    box.Resize += (_, _) => PlaceHint(box, hint);
+                    hint.SizeChanged += (_, _) => PlaceHint(box, hint);
+                    Hints.Add(box, hint);
+                }
+                hint.Text = value;
+                PlaceHint(box, hint);
+            }
+        }
+    }
+
+    private static readonly ConditionalWeakTable<TextBox, Label> Hints = new();
+
+    // A dica segue o alinhamento do texto, afastada um pixel do cursor.
+    private static void PlaceHint(TextBox box, Label hint)
+    {
+        hint.Visible = box.TextLength == 0 && hint.Text.Length > 0;
+        int free = box.ClientSize.Width - hint.Width;
+        hint.Location = new Point(box.TextAlign switch
+        {
+            HorizontalAlignment.Right => free - 2,
+            HorizontalAlignment.Center => free / 2,
+            _ => 1,
+        }, Math.Max(0, (box.ClientSize.Height - hint.Height) / 2));
+    }
+
+    // string.Contains(valor, comparação), que o .NET Framework não tem.
+    extension(string text)
+    {
+        public bool Contains(string value, StringComparison comparison) => text.IndexOf(value, comparison) >= 0;
     }
 }
