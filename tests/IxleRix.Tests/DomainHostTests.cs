@@ -19,6 +19,11 @@ public sealed class DomainHostTests : IDisposable
         {
             ui = new Control();
             _ = ui.Handle;
+            // Mono's WindowsFormsSynchronizationContext posts every await continuation through one
+            // static control, made on the first thread that used Windows Forms (maybe another test's,
+            // with no message loop): this thread takes it over.
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.SetValue(null, ui);
             ready.Set();
             Application.Run();
         }) { IsBackground = true };

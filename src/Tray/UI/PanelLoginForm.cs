@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 
+using IxleRix.Fone.UI;
+
 namespace IxleRix.Tray.UI;
 
 /// <summary>
@@ -21,12 +23,13 @@ internal sealed class PanelLoginForm : Form
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(400, 290);
-        BackColor = Color.White;
+        BackColor = Theme.Background;
+        Font = Theme.Normal;
 
         int y = 16;
         TextBox Campo(string rotulo, string valor)
         {
-            Controls.Add(new Label { Text = rotulo, Location = new Point(20, y), AutoSize = true, ForeColor = Color.DimGray });
+            Controls.Add(new Label { Text = rotulo, Location = new Point(20, y), AutoSize = true, ForeColor = Theme.MutedText });
             var box = new TextBox { Text = valor, Location = new Point(20, y + 20), Width = 360 };
             Controls.Add(box);
             y += 56;
@@ -37,8 +40,8 @@ internal sealed class PanelLoginForm : Form
         _senha = Campo("Senha", "");
         _senha.UseSystemPasswordChar = true;
 
-        _erro = new Label { Location = new Point(20, y), Size = new Size(360, 36), ForeColor = Color.FromArgb(200, 40, 40) };
-        _conectar = new Button { Text = "Conectar", Location = new Point(194, y + 44), Size = new Size(90, 30) };
+        _erro = new Label { Location = new Point(20, y), Size = new Size(360, 36), ForeColor = Theme.Red };
+        _conectar = new Button { Text = "Conectar", Location = new Point(194, y + 44), Size = new Size(90, 30), BackColor = Theme.Accent, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
         var cancelar = new Button { Text = "Cancelar", Location = new Point(290, y + 44), Size = new Size(90, 30), DialogResult = DialogResult.Cancel };
         _conectar.Click += async (_, _) => await Conectar();
         Controls.AddRange(new Control[] { _erro, _conectar, cancelar });

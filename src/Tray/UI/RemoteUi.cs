@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 
+using IxleRix.Fone.UI;
+
 namespace IxleRix.Tray.UI;
 
 /// <summary>
@@ -32,16 +34,17 @@ internal static class RemoteUi
             StartPosition = FormStartPosition.CenterScreen,
             TopMost = true,
             ClientSize = new Size(440, 190),
-            BackColor = Color.White,
+            BackColor = Theme.Surface,
+            Font = Theme.Normal,
         };
         var pergunta = new Label
         {
             Location = new Point(20, 18), Size = new Size(400, 80),
-            Font = new Font(form.Font.FontFamily, 11f),
+            Font = new Font(Theme.Normal.FontFamily, 11f), ForeColor = Theme.Text,
             Text = $"O técnico {(tecnico.Length > 0 ? tecnico : "do suporte")} está pedindo para acessar este computador remotamente.\n\nVocê permite o acesso?",
         };
-        var prazo = new Label { Location = new Point(20, 104), Size = new Size(400, 20), ForeColor = Color.DimGray };
-        var permitir = new Button { Text = "Permitir", Location = new Point(216, 136), Size = new Size(100, 34), BackColor = Color.FromArgb(0, 140, 70), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+        var prazo = new Label { Location = new Point(20, 104), Size = new Size(400, 20), ForeColor = Theme.MutedText };
+        var permitir = new Button { Text = "Permitir", Location = new Point(216, 136), Size = new Size(100, 34), BackColor = Theme.Green, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
         var recusar = new Button { Text = "Recusar", Location = new Point(324, 136), Size = new Size(100, 34), FlatStyle = FlatStyle.Flat };
         form.Controls.AddRange(new Control[] { pergunta, prazo, permitir, recusar });
         form.CancelButton = recusar;
@@ -108,7 +111,7 @@ internal static class RemoteUi
         }
         string tecnico = remoto!["tecnico"]?.GetValue<string>() ?? "";
         if (_banner is null || _banner.IsDisposed) CriarBanner(ipc);
-        _bannerTexto!.Text = $"Suporte remoto em andamento: {(tecnico.Length > 0 ? tecnico : "um técnico")} está conectado a este computador.";
+        _bannerTexto!.Text = $"Suporte remoto: {(tecnico.Length > 0 ? tecnico : "um técnico")} está conectado a este computador.";
         if (!_banner!.Visible) _banner.Show();
     }
 
@@ -122,17 +125,17 @@ internal static class RemoteUi
             StartPosition = FormStartPosition.Manual,
             ShowInTaskbar = false,
             TopMost = true,
-            BackColor = Color.FromArgb(200, 40, 40),
-            Size = new Size(Math.Min(640, area.Width), 40),
+            BackColor = Theme.Red,
+            Size = new Size(Math.Min(900, area.Width), 40),
             Padding = new Padding(12, 6, 6, 6),
         };
         banner.Location = new Point(area.Left + (area.Width - banner.Width) / 2, area.Top);
         var texto = new Label
         {
             Dock = DockStyle.Fill, ForeColor = Color.White, AutoEllipsis = true,
-            Font = new Font(banner.Font.FontFamily, 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft,
+            Font = Theme.Bold, TextAlign = ContentAlignment.MiddleLeft,
         };
-        var encerrar = new Button { Dock = DockStyle.Right, Width = 140, Text = "Encerrar sessão", BackColor = Color.White, FlatStyle = FlatStyle.Flat };
+        var encerrar = new Button { Dock = DockStyle.Right, Width = 140, Text = "Encerrar sessão", BackColor = Theme.Surface, ForeColor = Theme.Text, FlatStyle = FlatStyle.Flat };
         encerrar.Click += async (_, _) =>
         {
             encerrar.Enabled = false;
