@@ -24,7 +24,11 @@ public sealed class PipeHost : IDisposable
         {
             var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            lock (open) open.Add(pipe);
+            lock (open)
+            {
+                if (stopped) { pipe.Dispose(); return; }
+                open.Add(pipe);
+            }
             try { await pipe.WaitForConnectionAsync(); }
             catch
             {
@@ -65,9 +69,12 @@ public sealed class PipeHost : IDisposable
 
     public void Dispose()
     {
-        stopped = true;
         Stream[] all;
-        lock (open) all = open.ToArray();
+        lock (open)
+        {
+            stopped = true;
+            all = open.ToArray();
+        }
         foreach (var pipe in all) Drop(pipe);
     }
 }

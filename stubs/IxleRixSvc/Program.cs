@@ -3,7 +3,7 @@
 using IxleRix.Svc;
 
 string file = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "painel.json");
-var panel = new Panel(file);
+var panel = new PanelService(file);
 using var host = new PipeHost(panel.Handle);
 host.Start();
 Console.WriteLine($"IxleRixSvc (stand-in): pipe {PipeHost.PipeName}, dados em {file}. Digite help.");

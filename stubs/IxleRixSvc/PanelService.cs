@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace IxleRix.Svc;
 
-public sealed class Panel
+public sealed class PanelService
 {
     private readonly string file;
     private readonly object gate = new();
@@ -21,7 +21,7 @@ public sealed class Panel
     /// <summary>Linhas da entrada padrão: verbo e argumentos; devolvem o texto a mostrar.</summary>
     public readonly Dictionary<string, Func<string[], string>> Lines = new();
 
-    public Panel(string file)
+    public PanelService(string file)
     {
         this.file = file;
         Load();
