@@ -2,6 +2,7 @@
 // departamentos, equipe e o que os telefones enviam, num arquivo JSON que uma pessoa pode editar.
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -9,6 +10,9 @@ namespace IxleRix.Svc;
 
 public sealed class PanelService
 {
+    // Arquivo legível por uma pessoa: indentado, acentos como estão.
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private readonly string file;
     private readonly object gate = new();
     private JsonObject data = new();
@@ -37,7 +41,7 @@ public sealed class PanelService
         Lines["add"] = a => { ((JsonArray)Find(a[1])!).Add(JsonValueOf(string.Join(" ", a.Skip(2)))); Save(); return "ok"; };
         Lines["del"] = DelLine;
         Lines["reclassificar"] = Reclassify;
-        Lines["show"] = a => (a.Length > 1 ? Find(a[1]) : data)?.ToJsonString(new JsonSerializerOptions { WriteIndented = true }) ?? "null";
+        Lines["show"] = a => (a.Length > 1 ? Find(a[1]) : data)?.ToJsonString(Indented) ?? "null";
         Lines["help"] = _ => "login <usuario> <senha> | logout | set <caminho> <valor> | add <caminho> <json> | del <caminho>"
             + " | reclassificar <uid> <tipo> [atendida_por] | show [caminho]   (caminho: usuarios.ana.dnd, contatos.itens.0.nome ...)";
     }
@@ -320,7 +324,7 @@ public sealed class PanelService
 
     private void Save()
     {
-        File.WriteAllText(file, data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(file, data.ToJsonString(Indented));
         savedAt = File.GetLastWriteTimeUtc(file);
     }
 
