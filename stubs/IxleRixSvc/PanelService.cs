@@ -35,7 +35,7 @@ public sealed class PanelService
         Commands["sip_offline"] = _ => { if (Me is { } me) SetState(me, "offline"); Save(); return Ok(); };
         Actions["conta_sip"] = _ => new JsonObject { ["sip"] = Me!["sip"]?.DeepClone() };
         Actions["controle"] = Control;
-        Lines["login"] = a => LoginLine(a);
+        Lines["login"] = LoginLine;
         Lines["logout"] = _ => { if (Me is { } me) SetState(me, "offline"); data["sessao"] = ""; Save(); return "desconectado"; };
         Lines["set"] = SetLine;
         Lines["add"] = a => { ((JsonArray)Find(a[1])!).Add(JsonValueOf(string.Join(" ", a.Skip(2)))); Save(); return "ok"; };
