@@ -69,11 +69,13 @@ static class Compat
     }
 
     /// <summary>A mesma conversão no DPI da tela, que no Mono é o de todo controle.</summary>
-    public static int LogicalToDeviceUnits(int value)
+    public static int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi.Value / 96f);
+
+    private static readonly Lazy<float> ScreenDpi = new(() =>
     {
         using var g = Graphics.FromHwnd(IntPtr.Zero);
-        return (int)Math.Round(value * g.DpiX / 96f);
-    }
+        return g.DpiX;
+    });
 
     // TextBox.PlaceholderText: a dica em cinza por cima da caixa enquanto ela está vazia.
     extension(TextBox box)
