@@ -6,16 +6,11 @@ using IxleRix.Tray;
 
 namespace IxleRix.Tests;
 
-// A pipe "IxleRix" é uma só por pasta temporária: estes testes rodam sozinhos.
-[CollectionDefinition("IxleRixSvc", DisableParallelization = true)]
-public class IxleRixSvcCollection;
-
 /// <summary>PanelSync como o programa o liga, com o stand-in do serviço do outro lado da pipe.</summary>
-[Collection("IxleRixSvc")]
 public sealed class PanelSyncTests : IDisposable
 {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "panelsync-" + Guid.NewGuid().ToString("N"));
-    private readonly PanelService service;
+    private readonly IxleRix.Svc.Panel service;
     private readonly PipeHost host;
     private readonly IpcClient domain = new();
     private readonly PanelSync panel;
@@ -27,7 +22,7 @@ public sealed class PanelSyncTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         string data = Path.Combine(dir, "painel.json");
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "painel.json"), data);
-        service = new PanelService(data);
+        service = new IxleRix.Svc.Panel(data);
         host = new PipeHost(service.Handle);
         host.Start();
         panel = new PanelSync { Snapshot = () => snap };

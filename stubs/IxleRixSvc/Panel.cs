@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 
 namespace IxleRix.Svc;
 
-public sealed class PanelService
+public sealed partial class Panel
 {
     // Arquivo legível por uma pessoa: indentado, acentos como estão.
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -25,7 +25,7 @@ public sealed class PanelService
     /// <summary>Linhas da entrada padrão: verbo e argumentos; devolvem o texto a mostrar.</summary>
     public readonly Dictionary<string, Func<string[], string>> Lines = new();
 
-    public PanelService(string file)
+    public Panel(string file)
     {
         this.file = file;
         Load();
@@ -44,6 +44,7 @@ public sealed class PanelService
         Lines["show"] = a => (a.Length > 1 ? Find(a[1]) : data)?.ToJsonString(Indented) ?? "null";
         Lines["help"] = _ => "login <usuario> <senha> | logout | set <caminho> <valor> | add <caminho> <json> | del <caminho>"
             + " | reclassificar <uid> <tipo> [atendida_por] | show [caminho]   (caminho: usuarios.ana.dnd, contatos.itens.0.nome ...)";
+        AddDomain();
     }
 
     public JsonObject Handle(JsonObject request)
