@@ -10,24 +10,6 @@ namespace IxleRix.Tests;
 /// </summary>
 public sealed class DomainHostTests : IDisposable
 {
-    // One UI thread for every test: a hidden control whose handle runs the message loop.
-    private static readonly Lazy<Control> Ui = new(() =>
-    {
-        Control? ui = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            ui = new Control();
-            _ = ui.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return ui!;
-    });
-
     private readonly string dir = Path.Combine(Path.GetTempPath(), "domainhost-" + Guid.NewGuid().ToString("N"));
     private readonly string dataFile;
     private readonly Process svc;
@@ -50,7 +32,7 @@ public sealed class DomainHostTests : IDisposable
         WaitFor(() => Output("IxleRixSvc") != null);
         domain = On(() =>
         {
-            var d = new DomainHost(Ui.Value);
+            var d = new DomainHost(UiThread.Control);
             d.StatusReceived += s => { lock (statuses) statuses.Add(s); };
             d.Start();
             return d;
@@ -72,7 +54,7 @@ public sealed class DomainHostTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    private static T On<T>(Func<T> f) => (T)Ui.Value.Invoke(f);
+    private static T On<T>(Func<T> f) => UiThread.Run(f);
 
     private static void WaitFor(Func<bool> condition, int seconds = 40)
     {
@@ -180,7 +162,7 @@ public sealed class DomainHostTests : IDisposable
         Send("logout");
         WaitFor(() => { lock (statuses) return statuses.LastOrDefault()?["logged_in"]?.GetValue<bool>() == false; });
         bool? result = null;
-        Ui.Value.BeginInvoke(new Action(() => result = domain.OpenPanelLogin(Ui.Value)));
+        UiThread.Control.BeginInvoke(new Action(() => result = domain.OpenPanelLogin(UiThread.Control)));
         WaitFor(() => Open<PanelLoginForm>().Count == 1);
         var form = Open<PanelLoginForm>()[0];
         var boxes = On(() => All(form).OfType<TextBox>().ToList());

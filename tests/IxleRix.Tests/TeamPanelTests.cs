@@ -10,9 +10,9 @@ namespace IxleRix.Tests;
 public sealed class TeamPanelTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-    readonly Form form = new() { ClientSize = new Size(400, 600) };
-    readonly Control panel;
-    readonly ListBox list;
+    Form form;
+    Control panel;
+    ListBox list;
 
     static readonly TeamMember[] Office =
     [
@@ -26,17 +26,18 @@ public sealed class TeamPanelTests : IDisposable
         new() { Id = 8, Nome = "Fábio", Ramal = "208", Departamento = "Suporte", Estado = "online" },
     ];
 
-    public TeamPanelTests()
+    public TeamPanelTests() => UiThread.Run(() =>
     {
+        form = new() { ClientSize = new Size(400, 600) };
         panel = (Control)Activator.CreateInstance(typeof(TeamMember).Assembly.GetType("IxleRix.Fone.UI.TeamPanel")!, true)!;
         panel.Dock = DockStyle.Right;
         panel.Width = 250;
         form.Controls.Add(panel);
         form.Show();
         list = (ListBox)Field("list");
-    }
+    });
 
-    public void Dispose() => form.Dispose();
+    public void Dispose() => UiThread.Run(form.Dispose);
 
     object Field(string name) => panel.GetType().GetField(name, Any)!.GetValue(panel)!;
     void SetMembers(IEnumerable<TeamMember> members) => panel.GetType().GetMethod("SetMembers")!.Invoke(panel, [members.ToList()]);
@@ -48,7 +49,7 @@ public sealed class TeamPanelTests : IDisposable
         .Select(i => i is TeamMember m ? m.Nome : "# " + i.GetType().GetProperty("Name")!.GetValue(i)));
 
     [Fact]
-    public void SetMembersGroupsByDepartmentAndCounts()
+    public void SetMembersGroupsByDepartmentAndCounts() => UiThread.Run(() =>
     {
         SetMembers(Office);
         Assert.Equal("# Comercial,Carla,Davi,Bruno,Ana,# Suporte,Elisa,Fábio,Gil,Hugo", Rows());
@@ -61,26 +62,26 @@ public sealed class TeamPanelTests : IDisposable
         SetMembers([]);
         Assert.Equal("# ", Rows());
         Assert.Equal("Ninguém nos seus departamentos", ((Label)Field("summary")).Text);
-    }
+    });
 
     [Theory]
     [InlineData("ANA", "Ana")]
     [InlineData("205", "Elisa")]
     [InlineData("suporte", "Elisa,Fábio,Gil,Hugo")]
     [InlineData("zz", "# Nada encontrado")]
-    public void SearchFiltersByNameExtensionOrDepartment(string query, string rows)
+    public void SearchFiltersByNameExtensionOrDepartment(string query, string rows) => UiThread.Run(() =>
     {
         SetMembers(Office);
         ((TextBox)Field("search")).Text = query;
         Assert.Equal(rows, Rows());
-    }
+    });
 
     [Theory]
     [InlineData("Bruno", true)]
     [InlineData("Bruno", false)]
     [InlineData("Gil", true)]
     [InlineData("Gil", false)]
-    public void ClickOnDotTogglesThatMember(string name, bool aaDot)
+    public void ClickOnDotTogglesThatMember(string name, bool aaDot) => UiThread.Run(() =>
     {
         SetMembers(Office);
         var calls = new List<string>();
@@ -97,10 +98,10 @@ public sealed class TeamPanelTests : IDisposable
 
         var m = Office.First(m => m.Nome == name);
         Assert.Equal([aaDot ? $"aa {m.Id} {!m.Aa}" : $"dnd {m.Id} {!m.Dnd}"], calls);
-    }
+    });
 
     [Fact]
-    public void DoubleClickDialsTheExtension()
+    public void DoubleClickDialsTheExtension() => UiThread.Run(() =>
     {
         SetMembers(Office);
         var dialed = new List<string>();
@@ -114,10 +115,10 @@ public sealed class TeamPanelTests : IDisposable
             Raise(list, "OnDoubleClick", EventArgs.Empty);
         }
         Assert.Equal(["205"], dialed);
-    }
+    });
 
     [Fact]
-    public void CollapseAndExpandRaiseCollapsedChanged()
+    public void CollapseAndExpandRaiseCollapsedChanged() => UiThread.Run(() =>
     {
         var changes = new List<bool>();
         On("CollapsedChanged", new Action<bool>(changes.Add));
@@ -128,5 +129,5 @@ public sealed class TeamPanelTests : IDisposable
         Raise((Control)Field("expandBtn"), "OnClick", EventArgs.Empty);
         Assert.False((bool)collapsed.GetValue(panel)!);
         Assert.Equal([true, false], changes);
-    }
+    });
 }
