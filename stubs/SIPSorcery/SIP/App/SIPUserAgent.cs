@@ -180,7 +180,7 @@ public class SIPUserAgent : IDisposable
         media = mediaSession;
         authUsername = cd.AuthUser;
         password = cd.Password;
-        var (d, resp, err) = await Invite(cd, true);
+        var (d, resp, err) = await Invite(cd, true, outboundProxy);
         if (d == null)
         {
             ClientCallFailed?.Invoke(this, err, resp);
@@ -191,7 +191,7 @@ public class SIPUserAgent : IDisposable
     }
 
     /// <summary>INVITE até o diálogo: autenticação, um redirecionamento 3xx, ACK, resposta SDP e início da mídia.</summary>
-    private async Task<(SIPDialogue?, SIPResponse?, string)> Invite(SIPCallDescriptor cd, bool events)
+    private async Task<(SIPDialogue?, SIPResponse?, string)> Invite(SIPCallDescriptor cd, bool events, SIPEndPoint? proxy)
     {
         var uri = SIPURI.ParseSIPURIRelaxed(cd.Uri);
         var from = SIPUserField.Parse(cd.From);
@@ -202,7 +202,7 @@ public class SIPUserAgent : IDisposable
         for (int redirects = 0; ; redirects++)
         {
             var req = SIPClient.NewRequest("INVITE", uri, from, to, callId, cseq);
-            var dst = await SIPTransport.Destination(req, outboundProxy);
+            var dst = await SIPTransport.Destination(req, proxy);
             var sdpAddress = cd.MangleIPAddress ?? transport.LocalFor(dst).Address;
             string contact = SIPClient.Contact(transport, dst, from.URI.User, cd.MangleIPAddress);
             req.Header.Add("Contact", contact);
@@ -211,7 +211,7 @@ public class SIPUserAgent : IDisposable
             req.Header.Add("Content-Type", cd.ContentType);
             req.Body = cd.Content ?? media!.CreateOffer(sdpAddress);
             if (cancelled) return (null, null, "Cancelada");
-            var (resp, tx) = await SIPClient.Send(transport, req, outboundProxy, cd.AuthUser, cd.Password, r =>
+            var (resp, tx) = await SIPClient.Send(transport, req, proxy, cd.AuthUser, cd.Password, r =>
             {
                 if (cancelled) SendCancel();
                 else if (events && r.StatusCode == 100) ClientCallTrying?.Invoke(this, r);
@@ -236,7 +236,7 @@ public class SIPUserAgent : IDisposable
             };
             var ack = InDialogRequest(d, "ACK", tx.Request.Header.CSeq);
             tx.Ack = ack;
-            await transport.SendRequest(ack, await SIPTransport.Destination(ack, outboundProxy));
+            await transport.SendRequest(ack, await SIPTransport.Destination(ack, proxy));
             AddDialogue(d);
             if (cancelled || resp.Body == null || !media!.SetRemoteAnswer(resp.Body))
             {
@@ -529,7 +529,9 @@ public class SIPUserAgent : IDisposable
             OnTransferCallDescriptorCreated?.Invoke(cd, refer);
             authUsername = cd.AuthUser;
             password = cd.Password;
-            var (nd, r, _) = await Invite(cd, false);
+            // sem proxy de saída, o INVITE segue pelo proxy que levou a chamada original (sua primeira Route)
+            var proxy = outboundProxy ?? (d.RouteSet.Count > 0 ? await SIPTransport.Resolve(SIPUserField.Parse(d.RouteSet[0]).URI) : null);
+            var (nd, r, _) = await Invite(cd, false, proxy);
             resp = r;
             if (nd != null)
             {
