@@ -221,6 +221,7 @@ public class SIPTransport
     private readonly Dictionary<string, ClientTransaction> clientTransactions = new();
     private readonly Dictionary<string, ServerTransaction> serverTransactions = new();
     private readonly Dictionary<string, SIPUserAgent> dialogs = new();
+    private readonly Dictionary<IPAddress, IPAddress> localAddresses = new();
     private static readonly Random random = new();
 
     public event SIPTransportRequestAsyncDelegate? SIPTransportRequestReceived;
@@ -259,11 +260,14 @@ public class SIPTransport
         var ch = ChannelFor(remote.Protocol);
         var addr = ch.ListeningIPEndPoint.Address;
         if (addr.Equals(IPAddress.Any) || addr.Equals(IPAddress.IPv6Any))
-        {
-            using var s = new Socket(remote.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-            s.Connect(remote.Address, remote.Port > 0 ? remote.Port : 5060);
-            addr = ((IPEndPoint)s.LocalEndPoint).Address;
-        }
+            lock (localAddresses)
+                if (!localAddresses.TryGetValue(remote.Address, out addr))
+                {
+                    // a rota do sistema escolhe o endereço de saída (connect de UDP não envia nada)
+                    using var s = new Socket(remote.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                    s.Connect(remote.Address, remote.Port > 0 ? remote.Port : 5060);
+                    localAddresses[remote.Address] = addr = ((IPEndPoint)s.LocalEndPoint).Address;
+                }
         return new SIPEndPoint(ch.Protocol, addr, ch.ListeningIPEndPoint.Port);
     }
 
