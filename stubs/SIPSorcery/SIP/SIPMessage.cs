@@ -20,9 +20,9 @@ public enum SIPResponseStatusCodesEnum
 
 public class SIPEndPoint
 {
-    public SIPProtocolsEnum Protocol { get; }
-    public IPAddress Address { get; }
-    public int Port { get; }
+    internal SIPProtocolsEnum Protocol { get; }
+    internal IPAddress Address { get; }
+    internal int Port { get; }
     public SIPEndPoint(SIPProtocolsEnum protocol, IPAddress address, int port) { Protocol = protocol; Address = address; Port = port; }
     internal IPEndPoint IP => new(Address, Port);
     public override string ToString() => $"{Protocol}:{Address}:{Port}";
@@ -30,14 +30,14 @@ public class SIPEndPoint
 
 public class SIPURI
 {
-    public SIPSchemesEnum Scheme { get; set; } = SIPSchemesEnum.sip;
+    internal SIPSchemesEnum Scheme { get; set; } = SIPSchemesEnum.sip;
     public string? User { get; set; }
     public string Host { get; set; } = "";
-    public int Port { get; set; }
+    internal int Port { get; set; }
     /// <summary>Parâmetros da URI, com o ';' inicial (ex.: ";transport=tcp;lr").</summary>
-    public string Parameters { get; set; } = "";
+    internal string Parameters { get; set; } = "";
     /// <summary>Cabeçalhos embutidos (após '?'), sem o '?'.</summary>
-    public string? Headers { get; set; }
+    internal string? Headers { get; set; }
 
     public SIPURI(SIPSchemesEnum scheme, IPAddress address, int port) { Scheme = scheme; Host = HostText(address); Port = port; }
     private SIPURI() { }
@@ -66,7 +66,7 @@ public class SIPURI
         return ParseSIPURI(s);
     }
 
-    public static SIPURI ParseSIPURI(string text)
+    internal static SIPURI ParseSIPURI(string text)
     {
         string s = text.Trim();
         var uri = new SIPURI();
@@ -136,14 +136,14 @@ public class SIPUserField
 {
     public string? Name { get; set; }
     public SIPURI URI { get; set; }
-    public string Parameters { get; set; } = "";
+    internal string Parameters { get; set; } = "";
 
-    public SIPUserField(string? name, SIPURI uri, string parameters = "") { Name = name; URI = uri; Parameters = parameters; }
+    internal SIPUserField(string? name, SIPURI uri, string parameters = "") { Name = name; URI = uri; Parameters = parameters; }
 
     internal string? GetParam(string name) => SIPParams.Get(Parameters, name);
     internal void SetParam(string name, string? value) => Parameters = SIPParams.Set(Parameters, name, value);
 
-    public static SIPUserField Parse(string text)
+    internal static SIPUserField Parse(string text)
     {
         string s = text.Trim();
         int lt = s.IndexOf('<');
@@ -164,16 +164,15 @@ public class SIPUserField
 
 public class SIPFromHeader : SIPUserField
 {
-    public SIPFromHeader(SIPUserField f) : base(f.Name, f.URI, f.Parameters) { }
+    internal SIPFromHeader(SIPUserField f) : base(f.Name, f.URI, f.Parameters) { }
     public string? FromName => Name;
     public SIPURI FromURI => URI;
-    public string? FromTag { get => GetParam("tag"); set => SetParam("tag", value); }
+    internal string? FromTag { get => GetParam("tag"); set => SetParam("tag", value); }
 }
 
 public class SIPToHeader : SIPUserField
 {
-    public SIPToHeader(SIPUserField f) : base(f.Name, f.URI, f.Parameters) { }
-    public SIPURI ToURI => URI;
+    internal SIPToHeader(SIPUserField f) : base(f.Name, f.URI, f.Parameters) { }
     public string? ToTag { get => GetParam("tag"); set => SetParam("tag", value); }
 }
 
@@ -186,9 +185,9 @@ public class SIPHeader
 
     public string? Replaces => Get("Replaces");
     public string? Event => Get("Event");
-    public string? CallId => Get("Call-ID");
-    public int CSeq => int.TryParse(Get("CSeq")?.Trim().Split(' ')[0], out int n) ? n : 0;
-    public string CSeqMethod => Get("CSeq")?.Trim().Split(' ').Last() ?? "";
+    internal string? CallId => Get("Call-ID");
+    internal int CSeq => int.TryParse(Get("CSeq")?.Trim().Split(' ')[0], out int n) ? n : 0;
+    internal string CSeqMethod => Get("CSeq")?.Trim().Split(' ').Last() ?? "";
     internal string? Branch => SIPParams.Get(Get("Via") ?? "", "branch");
 
     private static readonly Dictionary<string, string> Compact = new(StringComparer.OrdinalIgnoreCase)
@@ -298,8 +297,8 @@ public abstract class SIPMessage
 public class SIPRequest : SIPMessage
 {
     public SIPMethodsEnum Method { get; }
-    public string MethodName { get; }
-    public SIPURI URI { get; set; }
+    internal string MethodName { get; }
+    internal SIPURI URI { get; set; }
 
     internal SIPRequest(string method, SIPURI uri)
     {

@@ -15,8 +15,8 @@ public delegate void SIPTransportResponseTraceDelegate(SIPEndPoint localSIPEndPo
 
 public abstract class SIPChannel
 {
-    public IPEndPoint ListeningIPEndPoint { get; protected set; } = null!;
-    public SIPProtocolsEnum Protocol { get; protected set; }
+    internal IPEndPoint ListeningIPEndPoint { get; set; } = null!;
+    internal SIPProtocolsEnum Protocol { get; set; }
     internal SIPTransport? Transport;
     protected volatile bool Closed;
 

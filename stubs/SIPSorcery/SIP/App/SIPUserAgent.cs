@@ -13,15 +13,15 @@ public class SIPCallDescriptor
 {
     public string Username { get; set; }
     public string Password { get; set; }
-    public string Uri { get; set; }
+    internal string Uri { get; set; }
     public string From { get; set; }
-    public string To { get; set; }
-    public string? RouteSet { get; set; }
+    internal string To { get; set; }
+    internal string? RouteSet { get; set; }
     public List<string>? CustomHeaders { get; set; }
     public string? AuthUsername { get; set; }
-    public SIPCallDirection CallDirection { get; set; }
-    public string ContentType { get; set; }
-    public string? Content { get; set; }
+    internal SIPCallDirection CallDirection { get; set; }
+    internal string ContentType { get; set; }
+    internal string? Content { get; set; }
     public IPAddress? MangleIPAddress { get; set; }
 
     public SIPCallDescriptor(string username, string password, string uri, string from, string to, string? routeSet,
