@@ -228,27 +228,27 @@ public sealed class TonePlayer
     readonly int freq1, freq2, onMs, offMs;
     long position;
     DateTime? until;
+    bool playing;
 
     public TonePlayer(int freq1, int freq2, int onMs, int offMs)
     {
         this.freq1 = freq1; this.freq2 = freq2; this.onMs = onMs; this.offMs = offMs;
     }
 
-    public bool Active { get; private set; }
+    public bool Active => playing && (until == null || DateTime.Now < until);
 
     /// <summary>Toca por ms milissegundos (0 = até Stop).</summary>
     public void Start(int ms)
     {
         position = 0;
         until = ms > 0 ? DateTime.Now.AddMilliseconds(ms) : null;
-        Active = true;
+        playing = true;
     }
 
-    public void Stop() => Active = false;
+    public void Stop() => playing = false;
 
     internal void Mix(short[] buffer, int count, int rate)
     {
-        if (Active && until is { } end && DateTime.Now >= end) Active = false;
         if (!Active) return;
         long period = (long)(onMs + offMs) * rate / 1000, on = (long)onMs * rate / 1000;
         for (int i = 0; i < count; i++, position++)
