@@ -109,7 +109,7 @@ public sealed class AudioEngine : IWaveProvider, IDisposable
             if (output != null || outputFailed) return;
             try
             {
-                var o = new WaveOutEvent { DeviceNumber = SpeakerDevice, DesiredLatency = 150 };
+                var o = new WaveOutEvent { DeviceNumber = SpeakerDevice, DesiredLatency = 100 };
                 o.Init(this);
                 o.Play();
                 output = o;

@@ -15,7 +15,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     static readonly string[] Supported = { "G722", "PCMA", "PCMU" };
 
     readonly object sync = new();
-    readonly SampleFifo mic = new(Rate / 5), speaker = new(Rate / 2), recordIn = new(Rate / 2);
+    readonly SampleFifo mic = new(Rate / 5, Frame * 2), speaker = new(Rate / 2, Rate / 10), recordIn = new(Rate / 2, Frame * 2);
     readonly Dictionary<CallAudio, SampleFifo> conference = new();
     readonly G722Codec g722 = new();
     G722CodecState encodeState = new(64000, G722Flags.None), decodeState = new(64000, G722Flags.None);
@@ -100,7 +100,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     {
         lock (sync)
         {
-            if (!conference.TryGetValue(from, out var fifo)) conference[from] = fifo = new SampleFifo(Rate / 5);
+            if (!conference.TryGetValue(from, out var fifo)) conference[from] = fifo = new SampleFifo(Rate / 5, Frame * 2);
             fifo.Write(pcm, pcm.Length);
         }
     }
@@ -176,15 +176,28 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     }
 }
 
-/// <summary>Fila circular de amostras; cheia, descarta as mais antigas (limita o atraso).</summary>
+/// <summary>
+/// Fila circular de amostras; cheia, descarta as mais antigas (limita o atraso). Depois de esvaziar,
+/// só volta a entregar quando junta prebuffer amostras, para os dois relógios não picotarem o som.
+/// </summary>
 sealed class SampleFifo
 {
     readonly short[] ring;
+    readonly int prebuffer;
     int start, count;
+    bool primed;
 
-    public SampleFifo(int capacity) => ring = new short[capacity];
+    public SampleFifo(int capacity, int prebuffer)
+    {
+        ring = new short[capacity];
+        this.prebuffer = prebuffer;
+    }
 
-    public void Clear() => start = count = 0;
+    public void Clear()
+    {
+        start = count = 0;
+        primed = false;
+    }
 
     public void Write(short[] pcm, int n)
     {
@@ -199,7 +212,9 @@ sealed class SampleFifo
     /// <summary>Lê até n amostras para o buffer (somando, se add); o que falta fica como está.</summary>
     public void Read(short[] buffer, int n, bool add)
     {
+        if (!primed && count < prebuffer) return;
         int take = Math.Min(n, count);
+        primed = take == n;
         for (int i = 0; i < take; i++)
         {
             short s = ring[(start + i) % ring.Length];
