@@ -12,7 +12,7 @@ public class SipEngineTests : IClassFixture<Pbx>
     static SipEngineTests() => Phone.UseTempConfig();
 
     static AccountConfig Extension(string user, string password)
-        => new() { Username = user, Password = password, Server = "127.0.0.1:" + Pbx.Port, KeepAlive = 0 };
+        => new() { Username = user, Password = password, Server = "127.0.0.1:" + Pbx.Port };
 
     [Theory]
     [InlineData("senha201", RegState.Online, "Online")]
