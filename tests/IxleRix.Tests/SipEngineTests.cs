@@ -167,11 +167,14 @@ public class SipEngineTests : IClassFixture<Pbx>
         Assert.True(first.OnHold && !second.OnHold);
     }
 
-    [Fact]
-    public async Task RecordingWritesTheCallAudio()
+    [Theory]
+    [InlineData("G722", 5185)]
+    [InlineData("PCMA", 5187)]
+    [InlineData("PCMU", 5189)]
+    public async Task RecordingWritesTheCallAudio(string codec, int port)
     {
         string folder = Path.Combine(Path.GetTempPath(), "rec" + Guid.NewGuid().ToString("N"));
-        using Phone a = new(5155), b = new(5156, s => s.RecordingFolder = folder);
+        using Phone a = new(port, s => s.Codecs = new() { codec }), b = new(port + 1, s => s.RecordingFolder = folder);
         var (call, atB) = await Connect(a, b);
         await b.Run(() => b.Engine.StartRecording(atB));
         Assert.True(atB.IsRecording);

@@ -19,11 +19,11 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     readonly Dictionary<CallAudio, SampleFifo> conference = new();
     readonly G722Codec g722 = new();
     G722CodecState encodeState = new(64000, G722Flags.None), decodeState = new(64000, G722Flags.None);
+    string codec;
     short lastIn;
     WaveFileWriter? recorder;
 
     public IReadOnlyList<string> AudioFormats { get; }
-    public string Codec { get; private set; }
     public bool OnHold { get; set; }
     public bool Muted { get; set; }
     public bool InConference { get; set; }
@@ -36,14 +36,14 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     {
         AudioFormats = codecs.Select(c => c.Trim().ToUpperInvariant()).Where(Supported.Contains).Distinct().ToList();
         if (AudioFormats.Count == 0) AudioFormats = Supported;
-        Codec = AudioFormats[0];
+        codec = AudioFormats[0];
     }
 
     public void SetAudioFormat(string codec)
     {
         lock (sync)
         {
-            Codec = codec.ToUpperInvariant();
+            this.codec = codec.ToUpperInvariant();
             encodeState = new G722CodecState(64000, G722Flags.None);
             decodeState = new G722CodecState(64000, G722Flags.None);
         }
@@ -139,7 +139,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
 
     byte[] Encode(short[] pcm)
     {
-        if (Codec == "G722")
+        if (codec == "G722")
         {
             var output = new byte[Frame / 2];
             g722.Encode(encodeState, output, pcm, pcm.Length);
@@ -150,14 +150,14 @@ public sealed class CallAudio : IAudioSource, IAudioSink
         for (int i = 0; i < bytes.Length; i++)
         {
             short s = (short)((pcm[2 * i] + pcm[2 * i + 1]) / 2);
-            bytes[i] = Codec == "PCMA" ? ALawEncoder.LinearToALawSample(s) : MuLawEncoder.LinearToMuLawSample(s);
+            bytes[i] = codec == "PCMA" ? ALawEncoder.LinearToALawSample(s) : MuLawEncoder.LinearToMuLawSample(s);
         }
         return bytes;
     }
 
     short[] Decode(byte[] payload)
     {
-        if (Codec == "G722")
+        if (codec == "G722")
         {
             var output = new short[payload.Length * 2];
             int n = g722.Decode(decodeState, output, payload, payload.Length);
@@ -167,7 +167,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
         var pcm = new short[payload.Length * 2];
         for (int i = 0; i < payload.Length; i++)
         {
-            short s = Codec == "PCMA" ? ALawDecoder.ALawToLinearSample(payload[i]) : MuLawDecoder.MuLawToLinearSample(payload[i]);
+            short s = codec == "PCMA" ? ALawDecoder.ALawToLinearSample(payload[i]) : MuLawDecoder.MuLawToLinearSample(payload[i]);
             pcm[2 * i] = (short)((lastIn + s) / 2);
             pcm[2 * i + 1] = s;
             lastIn = s;
