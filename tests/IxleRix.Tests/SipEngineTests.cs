@@ -7,7 +7,8 @@ using IxleRix.Fone.Sip;
 namespace IxleRix.Tests;
 
 /// <summary>Telefones (SipEngine) como o MainForm os usa: contas locais em 127.0.0.1 e ramais do kamailio.</summary>
-public class SipEngineTests : IClassFixture<Pbx>
+[Collection("kamailio")]
+public class SipEngineTests
 {
     static SipEngineTests() => Phone.UseTempConfig();
 
@@ -376,7 +377,11 @@ sealed class UiLoop : SynchronizationContext, IDisposable
     public void Dispose() => queue.CompleteAdding();
 }
 
-/// <summary>O kamailio de stubs/kamailio (ramais 201-203), numa pasta própria, parado no fim.</summary>
+/// <summary>As classes de teste que usam o kamailio (porta fixa, ramais 201-203) rodam nesta coleção, uma de cada vez.</summary>
+[CollectionDefinition("kamailio")]
+public class PbxCollection : ICollectionFixture<Pbx> { }
+
+/// <summary>O kamailio de stubs/kamailio, numa pasta própria, parado no fim.</summary>
 public sealed class Pbx : IDisposable
 {
     public const int Port = 5080;
