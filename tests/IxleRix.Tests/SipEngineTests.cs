@@ -10,8 +10,6 @@ namespace IxleRix.Tests;
 [Collection("kamailio")]
 public class SipEngineTests
 {
-    static SipEngineTests() => Phone.UseTempConfig();
-
     static AccountConfig Extension(string user, string password)
         => new() { Username = user, Password = password, Server = "127.0.0.1:" + Pbx.Port };
 
@@ -252,7 +250,6 @@ public class SipEngineTests
 /// <summary>Um telefone de teste: SipEngine + AudioEngine, com os eventos na sua própria "thread de tela".</summary>
 sealed class Phone : IDisposable
 {
-    static string? config;
     readonly UiLoop loop = new();
     public readonly SipEngine Engine;
     public readonly AudioEngine Audio = new();
@@ -263,17 +260,10 @@ sealed class Phone : IDisposable
     public readonly int Port;
     public string Address => $"u{Port}@127.0.0.1:{Port}";
 
-    public static void UseTempConfig()
-    {
-        config ??= Path.Combine(Path.GetTempPath(), "ixlerix-tests-" + Process.GetCurrentProcess().Id);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-    }
-
     public Phone(int port, Action<AppSettings>? setup = null, AccountConfig? account = null)
     {
-        UseTempConfig();
         Port = port;
-        var s = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10, EnableLog = true };
+        var s = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10 };
         s.Accounts.Add(account ?? new AccountConfig { Username = "u" + port, DisplayName = "Ramal " + port });
         setup?.Invoke(s);
         Engine = new SipEngine(Audio, loop);
