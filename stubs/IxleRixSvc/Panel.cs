@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace IxleRix.Svc;
 
-public sealed class Panel
+public sealed partial class Panel
 {
     private readonly string file;
     private readonly object gate = new();
@@ -40,6 +40,7 @@ public sealed class Panel
         Lines["show"] = a => (a.Length > 1 ? Find(a[1]) : data)?.ToJsonString(new JsonSerializerOptions { WriteIndented = true }) ?? "null";
         Lines["help"] = _ => "login <usuario> <senha> | logout | set <caminho> <valor> | add <caminho> <json> | del <caminho>"
             + " | reclassificar <uid> <tipo> [atendida_por] | show [caminho]   (caminho: usuarios.ana.dnd, contatos.itens.0.nome ...)";
+        RegisterChat();
     }
 
     public JsonObject Handle(JsonObject request)
