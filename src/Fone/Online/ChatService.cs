@@ -63,14 +63,19 @@ public sealed class ChatService : IDisposable
     public ChatService(PanelSync panel)
     {
         this.panel = panel;
-        timer.Tick += (_, _) => _ = PollAsync();
+        timer.Tick += (_, _) =>
+        {
+            timer.Interval = fast ? 3_000 : 10_000;
+            _ = PollAsync();
+        };
     }
 
     public void Start()
     {
         if (!panel.LoggedIn || timer.Enabled) return;
+        // A primeira consulta sai logo, mas não junto com a conexão que o login abre.
+        timer.Interval = 2_000;
         timer.Start();
-        _ = PollAsync();
     }
 
     /// <summary>Sessão encerrada: nada do usuário anterior fica na memória.</summary>
