@@ -128,10 +128,14 @@ internal sealed class MessageList : Panel
             picture.Click += (_, _) => _ = SaveAsync(name, key);
             return picture;
         }
-        var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = Padding.Empty };
-        row.Controls.Add(Line((kind == "arq" ? "📄 " : "🎙 ") + name, Theme.Normal, Theme.Text, inner - 130));
-        if (kind == "audio") row.Controls.Add(Link("Abrir", () => _ = OpenAsync(name, key)));
-        row.Controls.Add(Link("Salvar", () => _ = SaveAsync(name, key)));
+        // Nome do arquivo e os links numa linha só.
+        var row = new Panel { BackColor = Color.Transparent };
+        var parts = new List<Control> { Line((kind == "arq" ? "📄 " : "🎙 ") + name, Theme.Normal, Theme.Text, inner - 130) };
+        if (kind == "audio") parts.Add(Link("Abrir", () => _ = OpenAsync(name, key)));
+        parts.Add(Link("Salvar", () => _ = SaveAsync(name, key)));
+        int x = 0;
+        foreach (var c in parts) { c.Location = new Point(x, c is LinkLabel ? 2 : 0); row.Controls.Add(c); x = c.Right + 8; }
+        row.Size = new Size(x, parts.Max(c => c.Bottom));
         return row;
     }
 
@@ -144,7 +148,7 @@ internal sealed class MessageList : Panel
 
     static LinkLabel Link(string text, Action click)
     {
-        var link = new LinkLabel { Text = text, AutoSize = true, Font = Theme.Small, LinkColor = Theme.Accent, Margin = new Padding(8, 3, 0, 0) };
+        var link = new LinkLabel { Text = text, Font = Theme.Small, LinkColor = Theme.Accent, Size = TextRenderer.MeasureText(text, Theme.Small) + new Size(4, 2) };
         link.LinkClicked += (_, _) => click();
         return link;
     }
