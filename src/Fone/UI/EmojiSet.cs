@@ -27,11 +27,14 @@ internal static class EmojiSet
     public static string? StickerCode(string text) =>
         text.StartsWith("[fig:") && text.EndsWith("]") && Stickers.Any(s => StickerText(s.Code) == text) ? text.Substring(5, text.Length - 6) : null;
 
-    /// <summary>Figurinha desenhada: cartão colorido com o símbolo grande e a legenda.</summary>
+    static readonly Dictionary<(string, int), Bitmap> drawn = new();
+
+    /// <summary>Figurinha desenhada (uma vez por tamanho): cartão colorido com o símbolo grande e a legenda.</summary>
     public static Bitmap StickerImage(string code, int size)
     {
+        if (drawn.TryGetValue((code, size), out var done)) return done;
         var s = Stickers.First(x => x.Code == code);
-        var bmp = new Bitmap(size, size);
+        var bmp = drawn[(code, size)] = new Bitmap(size, size);
         using var g = Graphics.FromImage(bmp);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
