@@ -16,27 +16,14 @@ public sealed class ChatTests : IDisposable
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
     // Exceções que chegam ao laço de mensagens (o programa as mostra pelo Application.ThreadException).
-    static readonly List<Exception> Escaped = new();
+    static readonly List<Exception> Escaped = Watch();
 
-    // Uma thread de interface para todos os testes: timers e continuações do chat rodam nela.
-    static readonly Lazy<Control> Ui = new(() =>
+    static List<Exception> Watch()
     {
-        Application.ThreadException += (_, e) => { lock (Escaped) Escaped.Add(e.Exception); };
-        Control? ui = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            ui = new Control();
-            _ = ui.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return ui!;
-    });
+        var list = new List<Exception>();
+        Application.ThreadException += (_, e) => { lock (list) list.Add(e.Exception); };
+        return list;
+    }
 
     readonly string dir = Path.Combine(Path.GetTempPath(), "chat-" + Guid.NewGuid().ToString("N"));
     readonly Service service;
@@ -64,8 +51,11 @@ public sealed class ChatTests : IDisposable
     static void OnUi(Func<PanelSync, ChatService, Task> body, Service service)
     {
         var done = new TaskCompletionSource<bool>();
-        Ui.Value.BeginInvoke(new Action(async () =>
+        UiThread.Control.BeginInvoke(new Action(async () =>
         {
+            // Timers e continuações do chat voltam a esta thread, como no programa.
+            if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var panel = new PanelSync();
             var chat = new ChatService(panel);
             try
