@@ -45,6 +45,7 @@ public sealed partial class Panel
         Lines["help"] = _ => "login <usuario> <senha> | logout | set <caminho> <valor> | add <caminho> <json> | del <caminho>"
             + " | reclassificar <uid> <tipo> [atendida_por] | show [caminho]   (caminho: usuarios.ana.dnd, contatos.itens.0.nome ...)";
         AddDomain();
+        RegisterChat();
     }
 
     public JsonObject Handle(JsonObject request)
