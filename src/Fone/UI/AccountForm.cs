@@ -46,7 +46,7 @@ sealed class AccountForm : DialogForm
 
         foreach (var (title, page) in new[] { ("Conta", main), ("Avançado", advanced) })
         {
-            var tab = new TabPage(title) { BackColor = Theme.Background };
+            var tab = new TabPage(title) { BackColor = Theme.Background, AutoScroll = true };
             tab.Controls.Add(page);
             tabs.TabPages.Add(tab);
         }

@@ -17,7 +17,9 @@ sealed class ContactForm : DialogForm
         name = Row(grid, "Nome", new TextBox());
         this.number = Row(grid, "Número", new TextBox());
         note = Row(grid, "Observação", new TextBox { Multiline = true, Height = 50 });
-        SetContent(grid);
+        var host = new Panel();
+        host.Controls.Add(grid);
+        SetContent(host);
         Apply.Add(() =>
         {
             Result.Name = name.Text.Trim().Length > 0 ? name.Text.Trim() : this.number.Text.Trim();

@@ -18,7 +18,7 @@ sealed class SettingsForm : DialogForm
         var tabs = new TabControl();
         void Page(string title, TableLayoutPanel grid)
         {
-            var page = new TabPage(title) { BackColor = Theme.Background };
+            var page = new TabPage(title) { BackColor = Theme.Background, AutoScroll = true };
             page.Controls.Add(grid);
             tabs.TabPages.Add(page);
         }
@@ -88,13 +88,13 @@ sealed class SettingsForm : DialogForm
     void DeviceRow(TableLayoutPanel grid, string label, IEnumerable<string> devices, string value, Action<string> set)
     {
         // "" é o dispositivo padrão do sistema
-        var names = new[] { "" }.Concat(devices).Distinct().ToList();
-        if (!names.Contains(value)) names.Add(value);
+        const string standard = "(padrão do sistema)";
+        var names = new[] { standard }.Concat(devices).Distinct().ToList();
+        if (value.Length > 0 && !names.Contains(value)) names.Add(value);
         var box = Row(grid, label, new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList });
-        box.Format += (_, e) => { if ((string)e.ListItem == "") e.Value = "(padrão do sistema)"; };
         box.Items.AddRange(names.ToArray());
-        box.SelectedItem = value;
-        Apply.Add(() => set((string)box.SelectedItem!));
+        box.SelectedItem = value.Length > 0 ? value : standard;
+        Apply.Add(() => set(box.SelectedIndex == 0 ? "" : (string)box.SelectedItem!));
     }
 
     void PathRow(TableLayoutPanel grid, string label, string value, Action<string> set, bool folder)
