@@ -69,11 +69,13 @@ static class Compat
     }
 
     /// <summary>A mesma conversão no DPI da tela, que no Mono é o de todo controle.</summary>
-    public static int LogicalToDeviceUnits(int value)
+    public static int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi.Value / 96f);
+
+    private static readonly Lazy<float> ScreenDpi = new(() =>
     {
         using var g = Graphics.FromHwnd(IntPtr.Zero);
-        return (int)Math.Round(value * g.DpiX / 96f);
-    }
+        return g.DpiX;
+    });
 
     // TextBox.PlaceholderText: a dica em cinza por cima da caixa enquanto ela está vazia.
     extension(TextBox box)
@@ -118,5 +120,20 @@ static class Compat
     extension(string text)
     {
         public bool Contains(string value, StringComparison comparison) => text.IndexOf(value, comparison) >= 0;
+    }
+
+    // HttpContent.ReadAsByteArrayAsync com token (.NET 5+): desiste quando o token cancela.
+    extension(System.Net.Http.HttpContent content)
+    {
+        public async Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct)
+        {
+            ct.ThrowIfCancellationRequested();
+            var read = content.ReadAsByteArrayAsync();
+            var cancelled = new TaskCompletionSource<bool>();
+            using (ct.Register(() => cancelled.TrySetResult(true)))
+                if (await Task.WhenAny(read, cancelled.Task) != read)
+                    throw new OperationCanceledException(ct);
+            return await read;
+        }
     }
 }
