@@ -137,3 +137,38 @@ static class Compat
         }
     }
 }
+
+// TimeOnly (.NET 6): hora do dia, que dá a volta à meia-noite ao somar minutos.
+readonly struct TimeOnly
+{
+    private readonly long ticks;
+
+    private TimeOnly(long ticks) => this.ticks = ((ticks % TimeSpan.TicksPerDay) + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay;
+
+    public static TimeOnly FromDateTime(DateTime time) => new(time.TimeOfDay.Ticks);
+    public TimeOnly AddMinutes(double minutes) => new(ticks + (long)(minutes * TimeSpan.TicksPerMinute));
+
+    /// <summary>"HH:mm" ou "HH:mm:ss"; falso para texto vazio ou fora de um dia.</summary>
+    public static bool TryParse(string? text, out TimeOnly result)
+    {
+        result = default;
+        if (!TimeSpan.TryParse(text, out var time) || time < TimeSpan.Zero || time.Ticks >= TimeSpan.TicksPerDay) return false;
+        result = new TimeOnly(time.Ticks);
+        return true;
+    }
+
+    public static bool operator <(TimeOnly a, TimeOnly b) => a.ticks < b.ticks;
+    public static bool operator >(TimeOnly a, TimeOnly b) => a.ticks > b.ticks;
+    public static bool operator <=(TimeOnly a, TimeOnly b) => a.ticks <= b.ticks;
+    public static bool operator >=(TimeOnly a, TimeOnly b) => a.ticks >= b.ticks;
+}
+
+// ApplicationConfiguration.Initialize(), gerado só pelos SDKs novos do Windows Forms.
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
