@@ -796,7 +796,7 @@ sealed class MainForm : Form
         SuspendLayout();
         if (show)
         {
-            team.SetCollapsed(settings.TeamCollapsed, animate: false);
+            team.SetCollapsed(settings.TeamCollapsed, user: false);
             team.Width = TeamWidth(settings.TeamCollapsed);
             team.Visible = true;
             ResizeForTeam(team.Width);
@@ -879,12 +879,13 @@ sealed class MainForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        WTSRegisterSessionNotification(Handle, NOTIFY_FOR_THIS_SESSION);
+        // wtsapi32.dll só existe no Windows: sem ele a janela segue sem os avisos de sessão
+        try { WTSRegisterSessionNotification(Handle, NOTIFY_FOR_THIS_SESSION); } catch (DllNotFoundException) { }
     }
 
     protected override void OnHandleDestroyed(EventArgs e)
     {
-        WTSUnRegisterSessionNotification(Handle);
+        try { WTSUnRegisterSessionNotification(Handle); } catch (DllNotFoundException) { }
         base.OnHandleDestroyed(e);
     }
 
@@ -2348,7 +2349,7 @@ sealed class MainForm : Form
         // and "+2 mudança(s)".
         string body = string.Join("\n", lines.Take(4)) + (lines.Count > 4 ? $"\n+{lines.Count - 4} mudança(s)" : "");
         updateBalloon = false;
-        balloonAction = () => { if (team.Collapsed) team.SetCollapsed(false, animate: true); };
+        balloonAction = () => { if (team.Collapsed) team.SetCollapsed(false, user: true); };
         tray.ShowBalloonTip(5000, "Equipe", body, ToolTipIcon.Info);
     }
 
