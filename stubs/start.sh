@@ -37,7 +37,7 @@ else
     [ -f "$SETTINGS" ] || cat >"$SETTINGS" <<EOF
 { "Accounts": [ { "Username": "$EXT", "Password": "senha$EXT", "Server": "127.0.0.1:5080" } ],
   "SipPort": $((5060 + EXT - 200)), "RtpPortStart": $((20000 + (EXT - 200) * 100)), "RtpPortEnd": $((20099 + (EXT - 200) * 100)),
-  "WindowX": 40, "WindowY": 40 }
+  "WindowX": $((40 + (EXT - 202) * 60)), "WindowY": $((40 + (EXT - 202) * 60)) }
 EOF
 fi
 
