@@ -17,45 +17,53 @@ public sealed class MainFormTests : IDisposable
     readonly int port = 5290 + windows++;
     readonly string config = Path.Combine(Path.GetTempPath(), "mainform-" + Guid.NewGuid().ToString("N"));
     readonly MainForm form;
-    readonly Thread thread;
     static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Any)!;
     object? sharedControl;
+
+    // Uma thread de tela para todas as janelas, viva até o fim, como a do programa.
+    static readonly Lazy<Control> Host = new(() =>
+    {
+        Control? host = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            host = new Control();
+            host.CreateControl();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return host!;
+    });
 
     public MainFormTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Storage.Save("settings.json", new AppSettings { SipPort = port, RtpPortStart = 44000 + port % 100 * 10, RtpPortEnd = 44009 + port % 100 * 10 });
-        MainForm? created = null;
         var shown = new ManualResetEventSlim();
-        thread = new Thread(() =>
+        form = (MainForm)Host.Value.Invoke(() =>
         {
             // O contexto de sincronização do Mono entrega tudo a um controle único, o da primeira
-            // thread que o usou; aqui ele passa a ser um controle da thread desta janela.
-            var host = new Control();
-            host.CreateControl();
+            // thread que o usou: durante o teste ele é o desta thread de tela.
             sharedControl = InvokeControl.GetValue(null);
-            InvokeControl.SetValue(null, host);
-            created = new MainForm([]);
+            InvokeControl.SetValue(null, Host.Value);
+            var created = new MainForm([]);
             created.Shown += (_, _) => shown.Set();
-            Application.Run(created);
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+            created.Show();
+            return created;
+        });
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "a janela não abriu");
-        form = created!;
     }
 
-    public void Dispose()
+    public void Dispose() => Ui(() =>
     {
-        Ui(() =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Dispose();
-            typeof(MainForm).GetField("reallyExit", Any)!.SetValue(form, true);
-            form.Close();
-        });
-        thread.Join(TimeSpan.FromSeconds(30));
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form && !f.InvokeRequired).ToList()) f.Dispose();
+        typeof(MainForm).GetField("reallyExit", Any)!.SetValue(form, true);
+        form.Close();
         InvokeControl.SetValue(null, sharedControl);
-    }
+    });
 
     T Ui<T>(Func<T> f) => (T)form.Invoke(f);
     void Ui(Action f) => form.Invoke(f);
@@ -246,6 +254,7 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void SettingsCancelChangesNothing()
     {
+        Ui(() => Call("SaveSettings"));   // posição da janela já gravada, como em qualquer gravação
         string before = JsonSerializer.Serialize(Settings), file = File.ReadAllText(Path.Combine(Storage.Folder, "settings.json"));
         var dlg = Dialog<SettingsForm>(() => Call("OpenSettings", 2));
         Ui(() =>
