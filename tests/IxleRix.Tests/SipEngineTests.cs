@@ -7,10 +7,9 @@ using IxleRix.Fone.Sip;
 namespace IxleRix.Tests;
 
 /// <summary>Telefones (SipEngine) como o MainForm os usa: contas locais em 127.0.0.1 e ramais do kamailio.</summary>
-public class SipEngineTests : IClassFixture<Pbx>
+[Collection("kamailio")]
+public class SipEngineTests
 {
-    static SipEngineTests() => Phone.UseTempConfig();
-
     static AccountConfig Extension(string user, string password)
         => new() { Username = user, Password = password, Server = "127.0.0.1:" + Pbx.Port };
 
@@ -251,7 +250,6 @@ public class SipEngineTests : IClassFixture<Pbx>
 /// <summary>Um telefone de teste: SipEngine + AudioEngine, com os eventos na sua própria "thread de tela".</summary>
 sealed class Phone : IDisposable
 {
-    static string? config;
     readonly UiLoop loop = new();
     public readonly SipEngine Engine;
     public readonly AudioEngine Audio = new();
@@ -262,17 +260,10 @@ sealed class Phone : IDisposable
     public readonly int Port;
     public string Address => $"u{Port}@127.0.0.1:{Port}";
 
-    public static void UseTempConfig()
-    {
-        config ??= Path.Combine(Path.GetTempPath(), "ixlerix-tests-" + Process.GetCurrentProcess().Id);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-    }
-
     public Phone(int port, Action<AppSettings>? setup = null, AccountConfig? account = null)
     {
-        UseTempConfig();
         Port = port;
-        var s = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10, EnableLog = true };
+        var s = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10 };
         s.Accounts.Add(account ?? new AccountConfig { Username = "u" + port, DisplayName = "Ramal " + port });
         setup?.Invoke(s);
         Engine = new SipEngine(Audio, loop);
@@ -376,7 +367,11 @@ sealed class UiLoop : SynchronizationContext, IDisposable
     public void Dispose() => queue.CompleteAdding();
 }
 
-/// <summary>O kamailio de stubs/kamailio (ramais 201-203), numa pasta própria, parado no fim.</summary>
+/// <summary>As classes de teste que usam o kamailio (porta fixa, ramais 201-203) rodam nesta coleção, uma de cada vez.</summary>
+[CollectionDefinition("kamailio")]
+public class PbxCollection : ICollectionFixture<Pbx> { }
+
+/// <summary>O kamailio de stubs/kamailio, numa pasta própria, parado no fim.</summary>
 public sealed class Pbx : IDisposable
 {
     public const int Port = 5080;
