@@ -20,35 +20,17 @@ public sealed class MainFormTests : IDisposable
     static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Any)!;
     object? sharedControl;
 
-    // Uma thread de tela para todas as janelas, viva até o fim, como a do programa.
-    static readonly Lazy<Control> Host = new(() =>
-    {
-        Control? host = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            host = new Control();
-            host.CreateControl();
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return host!;
-    });
-
     public MainFormTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Storage.Save("settings.json", new AppSettings { SipPort = port, RtpPortStart = 44000 + port % 100 * 10, RtpPortEnd = 44009 + port % 100 * 10 });
         var shown = new ManualResetEventSlim();
-        form = (MainForm)Host.Value.Invoke(() =>
+        form = (MainForm)UiThread.Control.Invoke(() =>
         {
             // O contexto de sincronização do Mono entrega tudo a um controle único, o da primeira
-            // thread que o usou: durante o teste ele é o desta thread de tela.
+            // thread que o usou: durante o teste ele é o da thread de tela dos testes.
             sharedControl = InvokeControl.GetValue(null);
-            InvokeControl.SetValue(null, Host.Value);
+            InvokeControl.SetValue(null, UiThread.Control);
             var created = new MainForm([]);
             created.Shown += (_, _) => shown.Set();
             created.Show();
