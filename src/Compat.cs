@@ -14,16 +14,19 @@ static class Compat
     extension(StreamReader reader)
     {
         /// <summary>ReadLineAsync que desiste (OperationCanceledException) quando o token cancela.</summary>
-        public async Task<string?> ReadLineAsync(CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            var read = reader.ReadLineAsync();
-            var cancelled = new TaskCompletionSource<bool>();
-            using (ct.Register(() => cancelled.TrySetResult(true)))
-                if (await Task.WhenAny(read, cancelled.Task) != read)
-                    throw new OperationCanceledException(ct);
-            return await read;
-        }
+        public Task<string?> ReadLineAsync(CancellationToken ct) => Cancellable(reader.ReadLineAsync, ct);
+    }
+
+    // A leitura segue, mas quem espera desiste (OperationCanceledException) quando o token cancela.
+    private static async Task<T> Cancellable<T>(Func<Task<T>> start, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var read = start();
+        var cancelled = new TaskCompletionSource<bool>();
+        using (ct.Register(() => cancelled.TrySetResult(true)))
+            if (await Task.WhenAny(read, cancelled.Task) != read)
+                throw new OperationCanceledException(ct);
+        return await read;
     }
 
     extension(Process process)
@@ -125,16 +128,7 @@ static class Compat
     // HttpContent.ReadAsByteArrayAsync com token (.NET 5+): desiste quando o token cancela.
     extension(System.Net.Http.HttpContent content)
     {
-        public async Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            var read = content.ReadAsByteArrayAsync();
-            var cancelled = new TaskCompletionSource<bool>();
-            using (ct.Register(() => cancelled.TrySetResult(true)))
-                if (await Task.WhenAny(read, cancelled.Task) != read)
-                    throw new OperationCanceledException(ct);
-            return await read;
-        }
+        public Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct) => Cancellable(content.ReadAsByteArrayAsync, ct);
     }
 }
 
