@@ -14,16 +14,19 @@ static class Compat
     extension(StreamReader reader)
     {
         /// <summary>ReadLineAsync que desiste (OperationCanceledException) quando o token cancela.</summary>
-        public async Task<string?> ReadLineAsync(CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            var read = reader.ReadLineAsync();
-            var cancelled = new TaskCompletionSource<bool>();
-            using (ct.Register(() => cancelled.TrySetResult(true)))
-                if (await Task.WhenAny(read, cancelled.Task) != read)
-                    throw new OperationCanceledException(ct);
-            return await read;
-        }
+        public Task<string?> ReadLineAsync(CancellationToken ct) => Cancellable(reader.ReadLineAsync, ct);
+    }
+
+    // A leitura segue, mas quem espera desiste (OperationCanceledException) quando o token cancela.
+    private static async Task<T> Cancellable<T>(Func<Task<T>> start, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var read = start();
+        var cancelled = new TaskCompletionSource<bool>();
+        using (ct.Register(() => cancelled.TrySetResult(true)))
+            if (await Task.WhenAny(read, cancelled.Task) != read)
+                throw new OperationCanceledException(ct);
+        return await read;
     }
 
     extension(Process process)
@@ -69,11 +72,13 @@ static class Compat
     }
 
     /// <summary>A mesma conversão no DPI da tela, que no Mono é o de todo controle.</summary>
-    public static int LogicalToDeviceUnits(int value)
+    public static int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi.Value / 96f);
+
+    private static readonly Lazy<float> ScreenDpi = new(() =>
     {
         using var g = Graphics.FromHwnd(IntPtr.Zero);
-        return (int)Math.Round(value * g.DpiX / 96f);
-    }
+        return g.DpiX;
+    });
 
     // TextBox.PlaceholderText: a dica em cinza por cima da caixa enquanto ela está vazia.
     extension(TextBox box)
@@ -123,15 +128,41 @@ static class Compat
     // HttpContent.ReadAsByteArrayAsync com token (.NET 5+): desiste quando o token cancela.
     extension(System.Net.Http.HttpContent content)
     {
-        public async Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            var read = content.ReadAsByteArrayAsync();
-            var cancelled = new TaskCompletionSource<bool>();
-            using (ct.Register(() => cancelled.TrySetResult(true)))
-                if (await Task.WhenAny(read, cancelled.Task) != read)
-                    throw new OperationCanceledException(ct);
-            return await read;
-        }
+        public Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct) => Cancellable(content.ReadAsByteArrayAsync, ct);
+    }
+}
+
+// TimeOnly (.NET 6): hora do dia, que dá a volta à meia-noite ao somar minutos.
+readonly struct TimeOnly
+{
+    private readonly long ticks;
+
+    private TimeOnly(long ticks) => this.ticks = ((ticks % TimeSpan.TicksPerDay) + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay;
+
+    public static TimeOnly FromDateTime(DateTime time) => new(time.TimeOfDay.Ticks);
+    public TimeOnly AddMinutes(double minutes) => new(ticks + (long)(minutes * TimeSpan.TicksPerMinute));
+
+    /// <summary>"HH:mm" ou "HH:mm:ss"; falso para texto vazio ou fora de um dia.</summary>
+    public static bool TryParse(string? text, out TimeOnly result)
+    {
+        result = default;
+        if (!TimeSpan.TryParse(text, out var time) || time < TimeSpan.Zero || time.Ticks >= TimeSpan.TicksPerDay) return false;
+        result = new TimeOnly(time.Ticks);
+        return true;
+    }
+
+    public static bool operator <(TimeOnly a, TimeOnly b) => a.ticks < b.ticks;
+    public static bool operator >(TimeOnly a, TimeOnly b) => a.ticks > b.ticks;
+    public static bool operator <=(TimeOnly a, TimeOnly b) => a.ticks <= b.ticks;
+    public static bool operator >=(TimeOnly a, TimeOnly b) => a.ticks >= b.ticks;
+}
+
+// ApplicationConfiguration.Initialize(), gerado só pelos SDKs novos do Windows Forms.
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
     }
 }
