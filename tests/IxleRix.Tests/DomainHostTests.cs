@@ -29,23 +29,32 @@ public sealed class DomainHostTests : IDisposable
         })!;
         svc.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
         svc.BeginOutputReadLine();
-        WaitFor(() => Output("IxleRixSvc") != null);
-        domain = On(() =>
+        try
         {
-            var d = new DomainHost(UiThread.Control);
-            d.StatusReceived += s => { lock (statuses) statuses.Add(s); };
-            d.Start();
-            return d;
-        });
-        // Events reach only connected clients: wait for the first status answer.
-        WaitFor(() => { lock (statuses) return statuses.Count > 0; });
+            WaitFor(() => Output("IxleRixSvc") != null);
+            domain = On(() =>
+            {
+                var d = new DomainHost(UiThread.Control);
+                d.StatusReceived += s => { lock (statuses) statuses.Add(s); };
+                d.Start();
+                return d;
+            });
+            // Events reach only connected clients: wait for the first status answer.
+            WaitFor(() => { lock (statuses) return statuses.Count > 0; });
+        }
+        catch
+        {
+            // xunit does not dispose a class whose constructor failed: the service must not outlive it.
+            Dispose();
+            throw;
+        }
     }
 
     public void Dispose()
     {
         On(() =>
         {
-            domain.Dispose();
+            domain?.Dispose();
             foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
             return 0;
         });
