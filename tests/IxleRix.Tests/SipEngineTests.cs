@@ -22,6 +22,22 @@ public class SipEngineTests
         await a.Until(() => a.Engine.RegState == state && a.Engine.RegText.Contains(text));
     }
 
+    [Fact]
+    public async Task RestartOnTheSamePortKeepsThePbxRegistration()
+    {
+        using Phone a = new(5190, account: Extension("201", "senha201")), b = new(5191, account: Extension("202", "senha202"));
+        await Task.WhenAll(a.Until(() => a.Engine.RegState == RegState.Online), b.Until(() => b.Engine.RegState == RegState.Online));
+        // conta editada na janela: Stop e Start na mesma porta; o cancelamento do registro antigo não pode apagar o novo
+        for (int i = 1; i <= 3; i++)
+        {
+            await a.Run(() => a.Engine.StartAsync(a.Settings));
+            await a.Until(() => a.Engine.RegState == RegState.Online);
+            await Task.Delay(1000);
+            await b.Run(() => b.Engine.SendMessage("201", "oi"));
+            await a.Until(() => a.Messages.Count == i, 10);
+        }
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -258,12 +274,13 @@ sealed class Phone : IDisposable
     public readonly List<(string, string)> Messages = new();
     public readonly List<string> Notices = new();
     public readonly int Port;
+    public readonly AppSettings Settings;
     public string Address => $"u{Port}@127.0.0.1:{Port}";
 
     public Phone(int port, Action<AppSettings>? setup = null, AccountConfig? account = null)
     {
         Port = port;
-        var s = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10 };
+        var s = Settings = new AppSettings { SipPort = port, RtpPortStart = 43000 + (port - 5100) * 10, RtpPortEnd = 43009 + (port - 5100) * 10 };
         s.Accounts.Add(account ?? new AccountConfig { Username = "u" + port, DisplayName = "Ramal " + port });
         setup?.Invoke(s);
         Engine = new SipEngine(Audio, loop);

@@ -30,6 +30,7 @@ public sealed class SipEngine : IDisposable
     private Timer? keepAlive;
     private SIPEndPoint? keepAliveLocal, keepAliveRemote;
     private int generation;
+    private Task stopped = Task.CompletedTask;
 
     public IReadOnlyList<SipCall> Calls => calls.ToList();
     public event Action? RegistrationChanged;
@@ -78,6 +79,9 @@ public sealed class SipEngine : IDisposable
             "TLS" => SIPProtocolsEnum.tls,
             _ => SIPProtocolsEnum.udp
         };
+        // a mesma porta SIP só depois que o transporte anterior fechou (senão ele perde as respostas do cancelamento do registro)
+        await stopped;
+        if (gen != generation) return;
         transport = new SIPTransport();
         try
         {
@@ -273,7 +277,7 @@ public sealed class SipEngine : IDisposable
             var t = transport;
             transport = null;
             t.SIPTransportRequestReceived -= OnTransportRequest;
-            _ = Task.Delay(800).ContinueWith(_ => { try { t.Shutdown(); } catch { } });
+            stopped = Task.Delay(800).ContinueWith(_ => { try { t.Shutdown(); } catch { } });
         }
         ring.Stop();
         if (RegState != RegState.Desconectado) SetReg(RegState.Offline, "Desconectado");
