@@ -1,8 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using IxleRix.Fone.Audio;
 using IxleRix.Fone.Core;
 using IxleRix.Fone.Sip;
+using SIPSorcery.SIP;
+using SIPSorcery.SIP.App;
 
 namespace IxleRix.Tests;
 
@@ -36,6 +39,33 @@ public class SipEngineTests
             await b.Run(() => b.Engine.SendMessage("201", "oi"));
             await a.Until(() => a.Messages.Count == i, 10);
         }
+    }
+
+    [Fact]
+    public async Task ForkedInviteReachingThePhoneTwiceRingsOnce()
+    {
+        using Phone a = new(5192, account: Extension("201", "senha201")), b = new(5193, account: Extension("202", "senha202"));
+        await Task.WhenAll(a.Until(() => a.Engine.RegState == RegState.Online), b.Until(() => b.Engine.RegState == RegState.Online));
+        // um segundo contato do ramal 202 que também leva a B (como um registro que sobrou): o kamailio bifurca o INVITE
+        var t = new SIPTransport();
+        t.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Loopback, 5194)));
+        var reg = new SIPRegistrationUserAgent(t, null, SIPURI.ParseSIPURIRelaxed("202@127.0.0.1"), "202", "senha202", null, "127.0.0.1:" + Pbx.Port,
+            new SIPURI(SIPSchemesEnum.sip, IPAddress.Loopback, 5193) { User = "b202" }, 300, null, 60, 300, 3, true);
+        TaskCompletionSource<bool> registered = new(), removed = new();
+        reg.RegistrationSuccessful += (_, _) => registered.TrySetResult(true);
+        reg.RegistrationRemoved += (_, _) => removed.TrySetResult(true);
+        reg.Start();
+        await Task.WhenAny(registered.Task, Task.Delay(20000));
+        var call = await a.Run(() => a.Engine.Dial("202"));
+        var incoming = await b.WaitCall(CallState.Incoming);
+        await b.Run(() => b.Engine.AnswerAsync(incoming));
+        await a.Until(() => call!.State == CallState.Connected);
+        await a.Run(() => a.Engine.Hangup(call!));
+        await b.WaitRecord();
+        reg.Stop(true);
+        await Task.WhenAny(removed.Task, Task.Delay(5000));
+        t.Shutdown();
+        Assert.Equal(CallKind.Incoming, Assert.Single(b.Records).Kind);
     }
 
     [Theory]

@@ -14,7 +14,7 @@ public enum SIPResponseStatusCodesEnum
     Trying = 100, Ringing = 180, SessionProgress = 183, Ok = 200, Accepted = 202,
     MovedTemporarily = 302, Unauthorised = 401, Forbidden = 403, NotFound = 404, MethodNotAllowed = 405,
     ProxyAuthenticationRequired = 407, RequestTimeout = 408, TemporarilyUnavailable = 480,
-    CallLegTransactionDoesNotExist = 481, BusyHere = 486, RequestTerminated = 487, NotAcceptableHere = 488,
+    CallLegTransactionDoesNotExist = 481, LoopDetected = 482, BusyHere = 486, RequestTerminated = 487, NotAcceptableHere = 488,
     InternalServerError = 500, NotImplemented = 501, ServiceUnavailable = 503, Decline = 603,
 }
 
@@ -327,7 +327,7 @@ public class SIPResponse : SIPMessage
         [100] = "Trying", [180] = "Ringing", [183] = "Session Progress", [200] = "OK", [202] = "Accepted",
         [302] = "Moved Temporarily", [401] = "Unauthorized", [403] = "Forbidden", [404] = "Not Found",
         [405] = "Method Not Allowed", [407] = "Proxy Authentication Required", [408] = "Request Timeout",
-        [480] = "Temporarily Unavailable", [481] = "Call/Transaction Does Not Exist", [486] = "Busy Here",
+        [480] = "Temporarily Unavailable", [481] = "Call/Transaction Does Not Exist", [482] = "Loop Detected", [486] = "Busy Here",
         [487] = "Request Terminated", [488] = "Not Acceptable Here", [500] = "Server Internal Error",
         [501] = "Not Implemented", [503] = "Service Unavailable", [603] = "Decline",
     };

@@ -416,6 +416,14 @@ public class SIPTransport
                     if (existing.Last != null) _ = SendResponseBytes(existing.Last);
                     return;
                 }
+                // pedido fundido (RFC 3261 8.2.2.2): o mesmo pedido chegou por outro ramo de uma bifurcação
+                if (req.Header.To?.ToTag == null && req.Method != SIPMethodsEnum.CANCEL && serverTransactions.Values.Any(t => t.Request.Method == req.Method
+                    && t.Request.Header.CallId == req.Header.CallId && t.Request.Header.CSeq == req.Header.CSeq
+                    && t.Request.Header.From?.FromTag == req.Header.From?.FromTag))
+                {
+                    _ = SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.LoopDetected, null));
+                    return;
+                }
                 serverTransactions[key] = new ServerTransaction { Request = req };
             }
             if (req.Method != SIPMethodsEnum.INVITE) _ = Task.Delay(TimerB).ContinueWith(_ => { lock (serverTransactions) serverTransactions.Remove(key); });
