@@ -383,17 +383,20 @@ public class SIPTransport
     }
 
     /// <summary>ACK de uma resposta final não-2xx: mesma Via (mesma transação).</summary>
-    private static SIPRequest AckFor(SIPRequest invite, SIPResponse resp)
+    private static SIPRequest AckFor(SIPRequest invite, SIPResponse resp) => SameTransaction("ACK", invite, resp.Header.To);
+
+    /// <summary>ACK de não-2xx ou CANCEL do INVITE: Via, From, Call-ID, CSeq e rotas do próprio INVITE (RFC 3261 9.1, 17.1.1.3).</summary>
+    internal static SIPRequest SameTransaction(string method, SIPRequest invite, SIPToHeader? to)
     {
-        var ack = new SIPRequest("ACK", invite.URI);
-        ack.Header.Add("Via", invite.Header.Get("Via")!);
-        ack.Header.From = invite.Header.From;
-        ack.Header.To = resp.Header.To;
-        ack.Header.Add("Call-ID", invite.Header.CallId!);
-        ack.Header.Add("CSeq", invite.Header.CSeq + " ACK");
-        foreach (var r in invite.Header.GetAll("Route")) ack.Header.Add("Route", r);
-        ack.Header.Add("Max-Forwards", "70");
-        return ack;
+        var req = new SIPRequest(method, invite.URI);
+        req.Header.Add("Via", invite.Header.Get("Via")!);
+        req.Header.From = invite.Header.From;
+        req.Header.To = to;
+        req.Header.Add("Call-ID", invite.Header.CallId!);
+        req.Header.Add("CSeq", invite.Header.CSeq + " " + method);
+        foreach (var r in invite.Header.GetAll("Route")) req.Header.Add("Route", r);
+        req.Header.Add("Max-Forwards", "70");
+        return req;
     }
 
     private void OnRequest(SIPRequest req)

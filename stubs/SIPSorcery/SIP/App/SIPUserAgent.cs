@@ -253,16 +253,7 @@ public class SIPUserAgent : IDisposable
     {
         var tx = inviteTx;
         if (tx == null || tx.Task.IsCompleted || Interlocked.Exchange(ref cancelSent, 1) == 1) return;
-        var inv = tx.Request;
-        var cancel = new SIPRequest("CANCEL", inv.URI);
-        cancel.Header.Add("Via", inv.Header.Get("Via")!);
-        cancel.Header.From = inv.Header.From;
-        cancel.Header.To = inv.Header.To;
-        cancel.Header.Add("Call-ID", inv.Header.CallId!);
-        cancel.Header.Add("CSeq", inv.Header.CSeq + " CANCEL");
-        foreach (var r in inv.Header.GetAll("Route")) cancel.Header.Add("Route", r);
-        cancel.Header.Add("Max-Forwards", "70");
-        transport.StartTransaction(cancel, tx.Destination);
+        transport.StartTransaction(SIPTransport.SameTransaction("CANCEL", tx.Request, tx.Request.Header.To), tx.Destination);
     }
 
     /// <summary>Desiste da chamada de saída: CANCEL (após a primeira resposta provisória).</summary>
