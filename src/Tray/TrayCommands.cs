@@ -429,7 +429,7 @@ public static class TrayCommands
     //   Commit final: ChangeDisplaySettingsEx(null, 0, 0, 0, 0) aplica todos os pendentes.
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct TR_DEVMODE
+    internal struct TR_DEVMODE
     {
         /// <summary>
         /// The field order and sizes must match the native display DEVMODE exactly. Any change
@@ -462,7 +462,7 @@ public static class TrayCommands
     private const int  DISP_CHANGE_SUCCESSFUL = 0;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplaySettingsEx(string? lpszDeviceName, int iModeNum,
+    internal static extern bool EnumDisplaySettingsEx(string? lpszDeviceName, int iModeNum,
         ref TR_DEVMODE lpDevMode, uint dwFlags);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]

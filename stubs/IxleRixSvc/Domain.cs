@@ -30,7 +30,8 @@ public sealed partial class Panel
         Commands["painel_login"] = PainelLogin;
         Commands["notice_ack"] = NoticeAck;
         Commands["report_monitores"] = r => { data["monitores"] = r["lista"]?.DeepClone() ?? new JsonArray(); Save(); return Ok(); };
-        Commands["check_update"] = _ => { CheckUpdate(); return Ok(); };
+        // a resposta vem antes; o update_ready, depois do "download"
+        Commands["check_update"] = _ => { Task.Delay(2000).ContinueWith(_ => { lock (gate) CheckUpdate(); }); return Ok(); };
         Commands["remote_consent_resposta"] = Consentimento;
         Commands["remote_encerrar"] = _ => { SetRemoto(new JsonObject { ["ativo"] = false }); return Ok(); };
 

@@ -263,7 +263,9 @@ public sealed partial class Panel
         int dot = path.LastIndexOf('.');
         var parent = dot < 0 ? data : Find(path[..dot]);
         string key = path[(dot + 1)..];
-        var node = JsonValueOf(value);
+        var old = parent is JsonArray list ? list[int.Parse(key)] : (parent as JsonObject)?[key];
+        // um campo de texto (usuário e senha do SIP, por exemplo) continua texto, como o painel o envia
+        var node = old is JsonValue text && text.TryGetValue<string>(out _) ? JsonValue.Create(value) : JsonValueOf(value);
         // DND/AA de um usuário sobem a revisão do controle; estado novo marca "desde".
         if (parent is JsonObject user && path.StartsWith("usuarios.") && path.Count(c => c == '.') == 2 && key is "dnd" or "aa" or "estado")
         {

@@ -87,10 +87,11 @@ public sealed class PanelSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task ContactsArriveOncePerVersion()
+    public async Task ContactsArriveOncePerVersionAndStayUntilLogout()
     {
         var received = new List<(List<Contact> Contacts, List<Department> Departments)>();
-        panel.ContactsChanged += (c, d) => received.Add((c, d));
+        var book = new ContactBook();
+        panel.ContactsChanged += (c, d) => { received.Add((c, d)); book.SetShared(c, d); };
         await PollStatus();
         await panel.SyncAsync();
         await panel.SyncAsync();
@@ -103,6 +104,14 @@ public sealed class PanelSyncTests : IDisposable
         await panel.SyncAsync();
         Assert.Equal(2, received.Count);
         Assert.Equal("300", received[1].Contacts.Last().Number);
+        // A próxima execução lê a agenda da empresa que acompanha a versão guardada.
+        Assert.Equal("300", new ContactBook().Shared.Last().Number);
+        Assert.Equal(2, new ContactBook().Departments.Count);
+
+        service.Console("logout");
+        await PollStatus();
+        Assert.Empty(new ContactBook().Shared);
+        Assert.Empty(new ContactBook().Departments);
     }
 
     [Fact]

@@ -2,7 +2,8 @@ namespace IxleRix.Fone.Core;
 
 /// <summary>
 /// Agenda: os contatos do usuário (contacts.json) e, quando logado no painel, a agenda da
-/// empresa e os departamentos, que só se alteram no painel.
+/// empresa e os departamentos, que só se alteram no painel (guardados em company.json junto
+/// com a versão que o painel tem deles).
 /// </summary>
 public sealed class ContactBook
 {
@@ -11,8 +12,21 @@ public sealed class ContactBook
 
     /// <summary>Contatos do próprio usuário.</summary>
     public List<Contact> Items { get; } = Storage.Load<List<Contact>>("contacts.json");
-    public List<Contact> Shared { get; private set; } = new();
-    public List<Department> Departments { get; private set; } = new();
+    public List<Contact> Shared { get; private set; }
+    public List<Department> Departments { get; private set; }
+
+    public ContactBook()
+    {
+        var company = Storage.Load<Company>("company.json");
+        Shared = company.Contacts;
+        Departments = company.Departments;
+    }
+
+    sealed class Company
+    {
+        public List<Contact> Contacts { get; set; } = new();
+        public List<Department> Departments { get; set; } = new();
+    }
 
     public event Action? Changed;
 
@@ -33,6 +47,7 @@ public sealed class ContactBook
         foreach (var c in list) c.Shared = true;
         Shared = list;
         Departments = departments;
+        Storage.Save("company.json", new Company { Contacts = list, Departments = departments });
         Changed?.Invoke();
     }
 

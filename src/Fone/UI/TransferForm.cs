@@ -17,7 +17,7 @@ sealed class TransferForm : DialogForm
     readonly TextBox number;
     readonly ListBox contactList, callList;
 
-    public TransferForm(SipCall call, List<SipCall> others, ContactBook contacts) : base("Transferir chamada", 360, 420)
+    public TransferForm(SipCall call, List<SipCall> others, ContactBook contacts) : base("Transferir chamada", 420, 420)
     {
         var layout = new TableLayoutPanel { ColumnCount = 1, Padding = new Padding(12, 10, 12, 0) };
         layout.Controls.Add(new Label { Text = $"Transferir {call.Display} para:", AutoSize = true, Font = Theme.Bold });

@@ -19,8 +19,8 @@ internal static class Monitores
             int hz = 0, orientacao = 0;
             try
             {
-                var dm = new DEVMODE { dmSize = (ushort)Marshal.SizeOf<DEVMODE>() };
-                if (EnumDisplaySettingsEx(tela.DeviceName, ENUM_CURRENT_SETTINGS, ref dm, 0))
+                var dm = new TrayCommands.TR_DEVMODE { dmSize = (ushort)Marshal.SizeOf<TrayCommands.TR_DEVMODE>() };
+                if (TrayCommands.EnumDisplaySettingsEx(tela.DeviceName, ENUM_CURRENT_SETTINGS, ref dm, 0))
                 {
                     hz = (int)dm.dmDisplayFrequency;
                     orientacao = (int)dm.dmDisplayOrientation;
@@ -46,26 +46,4 @@ internal static class Monitores
     }
 
     private const int ENUM_CURRENT_SETTINGS = -1;
-
-    // Mesmo layout do DEVMODE de vídeo nativo (campos até dmPanningHeight).
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DEVMODE
-    {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
-        public ushort dmSpecVersion; public ushort dmDriverVersion; public ushort dmSize;
-        public ushort dmDriverExtra; public uint dmFields;
-        public int dmPositionX; public int dmPositionY;
-        public uint dmDisplayOrientation; public uint dmDisplayFixedOutput;
-        public short dmColor; public short dmDuplex; public short dmYResolution;
-        public short dmTTOption; public short dmCollate;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
-        public ushort dmLogPixels; public uint dmBitsPerPel; public uint dmPelsWidth; public uint dmPelsHeight;
-        public uint dmDisplayFlags; public uint dmDisplayFrequency;
-        public uint dmICMMethod; public uint dmICMIntent; public uint dmMediaType;
-        public uint dmDitherType; public uint dmReserved1; public uint dmReserved2;
-        public uint dmPanningWidth; public uint dmPanningHeight;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplaySettingsEx(string lpszDeviceName, int iModeNum, ref DEVMODE lpDevMode, uint dwFlags);
 }
