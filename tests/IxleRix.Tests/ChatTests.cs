@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using IxleRix.Fone.Online;
 using IxleRix.Fone.UI;
@@ -136,6 +137,33 @@ public sealed class ChatTests : IDisposable
         // O histórico que o painel devolve tem a mensagem.
         Assert.Null(await chat.LoadHistoryAsync("geral"));
         Assert.Equal("Tudo certo?", chat.Messages("geral").Last().Texto);
+    });
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revert, IntPtr time);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+    [Fact]
+    public void EmojiPickThenTypingAndEnterSendBoth() => OnUi(async (_, chat) =>
+    {
+        var form = await OpenWindow(chat);
+        var input = Field<WebInput>(form, "input");
+        // O Xvfb não tem gerenciador de janelas: o foco do X vai à janela do chat como ele faria.
+        var x = XOpenDisplay(IntPtr.Zero);
+        XSetInputFocus(x, form.Handle, 1, IntPtr.Zero);
+        XCloseDisplay(x);
+        Raise(Field<Control>(form, "emojiBtn"), "OnClick", EventArgs.Empty);
+        // O seletor que o botão abriu (o clique no campo de texto o fecha).
+        var picker = Field<EmojiPicker>(Field<EventHandler>(input, "ContentClicked").Target!, "picker");
+        var cell = ((ToolStripControlHost)picker.Items[0]).Control.Controls.OfType<Label>().First(l => l.Cursor == Cursors.Hand);
+        Raise(cell, "OnClick", EventArgs.Empty);
+        Assert.False(picker.Visible);
+        // As teclas passam pelo laço de mensagens, como as da pessoa.
+        SendKeys.Send("ok");
+        await Until(() => input.InputText == cell.Text + "ok", 5);
+        SendKeys.Send("{ENTER}");
+        await Until(() => chat.Messages("geral").Count == 2);
+        Assert.Equal(cell.Text + "ok", chat.Messages("geral")[1].Texto);
     });
 
     [Fact]

@@ -38,4 +38,13 @@ internal sealed class EmojiPicker : ToolStripDropDown
         Padding = Padding.Empty;
         Items.Add(new ToolStripControlHost(grid) { AutoSize = false, Size = grid.Size, Margin = Padding.Empty, Padding = Padding.Empty });
     }
+
+    // No Mono o menu aberto fica com o teclado da aplicação, e o Close() não o devolve: o laço de
+    // mensagens seguiria mandando teclas e cliques ao menu fechado (e já descartado). O OnItemClicked
+    // da ToolStrip devolve o teclado; o clique num emoji ou numa figurinha é um clique neste item.
+    protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+    {
+        OnItemClicked(new ToolStripItemClickedEventArgs(Items[0]));
+        base.OnClosed(e);
+    }
 }
