@@ -13,8 +13,8 @@ namespace IxleRix.Tests;
 [Collection("kamailio")]
 public class SipEngineTests
 {
-    static AccountConfig Extension(string user, string password)
-        => new() { Username = user, Password = password, Server = "127.0.0.1:" + Pbx.Port };
+    static AccountConfig Extension(string user, string password, string transport = "UDP", int port = Pbx.Port)
+        => new() { Username = user, Password = password, Server = "127.0.0.1:" + port, Transport = transport, TlsIgnoreCertErrors = true };
 
     [Theory]
     [InlineData("senha201", RegState.Online, "Online")]
@@ -66,6 +66,23 @@ public class SipEngineTests
         await Task.WhenAny(removed.Task, Task.Delay(5000));
         t.Shutdown();
         Assert.Equal(CallKind.Incoming, Assert.Single(b.Records).Kind);
+    }
+
+    [Fact]
+    public async Task TlsAccountRegistersAndTakesACallFromUdp()
+    {
+        // C: TLS na porta sem TLS do kamailio; falha dentro do Timer B, como UDP/TCP sem servidor
+        using Phone a = new(5195, account: Extension("202", "senha202", "TLS", Pbx.Port + 1)), b = new(5196, account: Extension("203", "senha203")),
+            c = new(5197, account: Extension("202", "senha202", "TLS"));
+        await Task.WhenAll(a.Until(() => a.Engine.RegState == RegState.Online), b.Until(() => b.Engine.RegState == RegState.Online));
+        // o kamailio chega a A pela conexão TLS que A abriu
+        var call = await b.Run(() => b.Engine.Dial("202"));
+        var incoming = await a.WaitCall(CallState.Incoming);
+        await a.Run(() => a.Engine.AnswerAsync(incoming));
+        await b.Until(() => call!.State == CallState.Connected);
+        await a.Run(() => a.Engine.Hangup(incoming));
+        Assert.Equal(CallKind.Outgoing, (await b.WaitRecord()).Kind);
+        await c.Until(() => c.Engine.RegState == RegState.Error, 40);
     }
 
     [Theory]

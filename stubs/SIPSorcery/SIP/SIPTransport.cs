@@ -187,7 +187,11 @@ public class SIPTLSChannel : SIPTCPChannel
     protected override async Task<Stream> Wrap(NetworkStream stream, IPEndPoint dst)
     {
         var ssl = new SslStream(stream, false, validate);
-        await ssl.AuthenticateAsClientAsync(dst.Address.ToString());
+        var handshake = ssl.AuthenticateAsClientAsync(dst.Address.ToString());
+        // porta sem TLS ou servidor mudo: o aperto de mão não termina sozinho; desiste no tempo de uma transação
+        if (await Task.WhenAny(handshake, Task.Delay(SIPTransport.TimerB)) != handshake) { ssl.Close(); throw new IOException("TLS handshake timed out"); }
+        try { await handshake; }
+        catch { ssl.Close(); throw; }
         return ssl;
     }
 }
@@ -324,9 +328,10 @@ public class SIPTransport
     private async Task RunTransaction(ClientTransaction tx, string key)
     {
         bool invite = tx.Request.Method == SIPMethodsEnum.INVITE;
-        try { await SendRequest(tx.Request, tx.Destination); }
-        catch (Exception ex) { tx.Error = ex.Message; tx.Final.TrySetResult(null); }
         var started = DateTime.UtcNow;
+        // o tempo corre desde já: abrir a conexão (TCP, aperto de mão TLS) conta no Timer B
+        _ = SendRequest(tx.Request, tx.Destination).ContinueWith(t => { tx.Error = t.Exception!.GetBaseException().Message; tx.Final.TrySetResult(null); },
+            TaskContinuationOptions.OnlyOnFaulted);
         int interval = T1;
         while (!tx.Task.IsCompleted)
         {
