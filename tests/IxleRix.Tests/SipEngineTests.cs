@@ -172,6 +172,19 @@ public class SipEngineTests
     }
 
     [Fact]
+    public async Task HangingUpWhileBeingTransferredStopsTheTargetRinging()
+    {
+        using Phone a = new(5195), b = new(5196), c = new(5197);
+        var (call, atB) = await Connect(a, b);
+        Assert.True(await b.Run(() => b.Engine.BlindTransferAsync(atB, c.Address)));
+        await c.WaitCall(CallState.Incoming, "u5195");
+        await a.Run(() => a.Engine.Hangup(call));
+        // o INVITE da transferência é cancelado: C deixa de tocar
+        var rec = await c.WaitRecord();
+        Assert.Equal((CallKind.Missed, "Chamada perdida"), (rec.Kind, rec.Info));
+    }
+
+    [Fact]
     public async Task AttendedTransferLeavesCallerTalkingToTarget()
     {
         using Phone a = new(5145), b = new(5146), c = new(5147, s => s.AutoAnswer = true);

@@ -678,7 +678,7 @@ public sealed class SipEngine : IDisposable
             call.Status = "Transferência falhou";
             RecordTransfer(call, IxleRix.Fone.Core.TransferKind.Requested, target?.URI?.User ?? target?.URI?.Host ?? "", false,
                 "Transferência solicitada pelo outro lado falhou");
-            if (!ua.IsCallActive) End(call, "Transferência falhou", CallKind.Incoming);
+            if (!ua.IsCallActive) End(call, "Transferência falhou", call.Incoming ? CallKind.Incoming : CallKind.Outgoing);
             else CallsChanged?.Invoke();
         });
         ua.OnTransferNotify += sipfrag => Post(() => Log("NOTIFY transferência: " + sipfrag));

@@ -57,7 +57,15 @@ public class SIPServerUserAgent
     internal bool Finished;
     private readonly SIPTransport transport;
 
-    public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
+    private Action<SIPServerUserAgent, SIPRequest>? callCancelled;
+    private SIPRequest? cancel;
+
+    /// <summary>CANCEL recebido; quem assina depois de um CANCEL que já chegou o recebe ao assinar.</summary>
+    public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled
+    {
+        add { SIPRequest? c; lock (this) { callCancelled += value; c = cancel; } if (c != null) value?.Invoke(this, c); }
+        remove { lock (this) callCancelled -= value; }
+    }
 
     internal SIPServerUserAgent(SIPTransport transport, SIPRequest invite)
     {
@@ -113,11 +121,13 @@ public class SIPServerUserAgent
 
     internal bool TryAnswer() => Finish();
 
-    private void Cancelled(SIPRequest cancel)
+    private void Cancelled(SIPRequest req)
     {
         if (!Finish()) return;
         _ = transport.SendResponseAsync(Response(SIPResponseStatusCodesEnum.RequestTerminated));
-        CallCancelled?.Invoke(this, cancel);
+        Action<SIPServerUserAgent, SIPRequest>? h;
+        lock (this) { cancel = req; h = callCancelled; }
+        h?.Invoke(this, req);
     }
 }
 
@@ -289,6 +299,7 @@ public class SIPUserAgent : IDisposable
 
     public void Hangup()
     {
+        if (transferPending) Cancel(); // o INVITE da transferência ainda sem resposta final
         var d = Dialogue;
         if (d == null || d.Terminated) return;
         EndDialogue(d);
@@ -543,7 +554,7 @@ public class SIPUserAgent : IDisposable
 
     public void Dispose()
     {
-        cancelled = true;
+        Cancel();
         lock (dialogues)
             foreach (var d in dialogues) transport.RemoveDialog(d.CallId, d.LocalTag);
         ackWaiter?.TrySetResult(null);
