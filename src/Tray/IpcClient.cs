@@ -33,6 +33,9 @@ public sealed class IpcClient : IDisposable
 
     // O que o read loop vai entregar quando chega um reply.
     private TaskCompletionSource<JsonObject>? _pendingReply;
+    // Respostas ainda devidas a requests que expiraram: chegam em ordem e são descartadas.
+    private int _staleReplies;
+    private readonly object _replyGate = new();
     private CancellationTokenSource? _cts;
     private Task? _readLoopTask;
 
@@ -54,6 +57,7 @@ public sealed class IpcClient : IDisposable
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
             _stream?.Dispose();
+            _staleReplies = 0;
 
             _stream = new NamedPipeClientStream(
                 ".", PipeName,
@@ -121,8 +125,12 @@ public sealed class IpcClient : IDisposable
                     // Copied to a local because RequestAsync may clear the field between the check
                     // and TrySetResult.
                     var tcs = _pendingReply;
-                    if (tcs is not null && !tcs.Task.IsCompleted)
-                        tcs.TrySetResult(msg);
+                    lock (_replyGate)
+                    {
+                        if (_staleReplies > 0) { _staleReplies--; continue; }
+                        if (tcs is not null && !tcs.Task.IsCompleted)
+                            tcs.TrySetResult(msg);
+                    }
                 }
                 catch { }
             }
@@ -130,12 +138,16 @@ public sealed class IpcClient : IDisposable
         catch { }
         finally
         {
-            // Desconexão: limpa o stream e o reader.
-            try { _stream?.Dispose(); } catch { }
+            // Desconexão: limpa o stream e o reader — salvo quando um novo ConnectAsync (que cancelou
+            // este loop) já os trocou.
+            if (!ct.IsCancellationRequested)
+            {
+                try { _stream?.Dispose(); } catch { }
+                _stream = null;
+                _reader = null;
+            }
             // The finally block runs on every exit, so ConnectionChanged always follows a lost
             // connection.
-            _stream = null;
-            _reader = null;
             ConnectionChanged?.Invoke();
         }
     }
@@ -174,17 +186,20 @@ public sealed class IpcClient : IDisposable
             using var timeoutCts = new CancellationTokenSource(timeout);
             // Whichever non-event message arrives next completes the request, so replies carry no
             // id and must come in order.
-            var result = await Task.WhenAny(_pendingReply.Task,
+            await Task.WhenAny(_pendingReply.Task,
                 Task.Delay(timeout, timeoutCts.Token));
 
-            return result == _pendingReply.Task
-                ? _pendingReply.Task.Result
-                : null;
+            lock (_replyGate)
+            {
+                if (_pendingReply.Task.IsCompleted) return _pendingReply.Task.Result;
+                // Sem resposta no prazo: a que ainda vier é descartada, não entregue ao próximo request.
+                _staleReplies++;
+                return null;
+            }
         }
         catch { return null; }
         finally
         {
-            // Cleared so a late reply after a timeout finds no slot and is discarded.
             _pendingReply = null;
             _reqLock.Release();
         }

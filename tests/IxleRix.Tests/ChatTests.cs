@@ -143,15 +143,20 @@ public sealed class ChatTests : IDisposable
     [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revert, IntPtr time);
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
 
+    // O Xvfb não tem gerenciador de janelas: o foco do X vai à janela do chat como ele faria.
+    static void FocusWindow(Form form)
+    {
+        var x = XOpenDisplay(IntPtr.Zero);
+        XSetInputFocus(x, form.Handle, 1, IntPtr.Zero);
+        XCloseDisplay(x);
+    }
+
     [Fact]
     public void EmojiPickThenTypingAndEnterSendBoth() => OnUi(async (_, chat) =>
     {
         var form = await OpenWindow(chat);
         var input = Field<WebInput>(form, "input");
-        // O Xvfb não tem gerenciador de janelas: o foco do X vai à janela do chat como ele faria.
-        var x = XOpenDisplay(IntPtr.Zero);
-        XSetInputFocus(x, form.Handle, 1, IntPtr.Zero);
-        XCloseDisplay(x);
+        FocusWindow(form);
         Raise(Field<Control>(form, "emojiBtn"), "OnClick", EventArgs.Empty);
         // O seletor que o botão abriu (o clique no campo de texto o fecha).
         var picker = Field<EmojiPicker>(Field<EventHandler>(input, "ContentClicked").Target!, "picker");
@@ -164,6 +169,19 @@ public sealed class ChatTests : IDisposable
         SendKeys.Send("{ENTER}");
         await Until(() => chat.Messages("geral").Count == 2);
         Assert.Equal(cell.Text + "ok", chat.Messages("geral")[1].Texto);
+    });
+
+    [Fact]
+    public void SearchKeepsTheKeysWhileTheOpenConversationMatches() => OnUi(async (_, chat) =>
+    {
+        var form = await OpenWindow(chat);
+        FocusWindow(form);
+        var search = Field<TextBox>(form, "search");
+        search.Focus();
+        // Uma tecla de cada vez, como a pessoa digita.
+        foreach (char k in "Ger") { SendKeys.Send(k.ToString()); await Task.Delay(300); }
+        await Until(() => search.Text == "Ger", 5);
+        Assert.Equal("", Field<WebInput>(form, "input").InputText);
     });
 
     [Fact]
@@ -199,7 +217,11 @@ public sealed class ChatTests : IDisposable
         byte[] data = Enumerable.Range(0, 70_000).Select(i => (byte)(i * 7)).ToArray();
         typeof(InternalChatForm).GetMethod("SetAttachment", Any)!.Invoke(form, [data, "escala.csv"]);
         Type(form, "segue a escala");
-        await Until(() => chat.Messages("geral").Count == 2);
+        // Outra conversa clicada enquanto o anexo sobe: a mensagem vai à conversa em que foi escrita.
+        var list = Field<ChannelList>(form, "channels");
+        list.SelectedItem = list.Items.OfType<ChatChannel>().First(c => c.Key != "geral");
+        await Until(() => Field<Control>(form, "sendBtn").Enabled);
+        Assert.Equal(2, chat.Messages("geral").Count);
         var text = chat.Messages("geral")[1].Texto.Split('\n');
         Assert.Equal("segue a escala", text[0]);
         Assert.StartsWith("[arq:escala.csv:", text[1]);

@@ -7,12 +7,12 @@ namespace IxleRix.Tests;
 /// <summary>IpcClient against a NamedPipeServerStream playing the service.</summary>
 public class IpcClientTests
 {
-    private static async Task<(NamedPipeServerStream server, StreamReader reader, StreamWriter writer, IpcClient client)> Connect()
+    private static async Task<(NamedPipeServerStream server, StreamReader reader, StreamWriter writer, IpcClient client)> Connect(IpcClient? client = null)
     {
-        var server = new NamedPipeServerStream(IpcClient.PipeName, PipeDirection.InOut, 1,
+        var server = new NamedPipeServerStream(IpcClient.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var waiting = server.WaitForConnectionAsync();
-        var client = new IpcClient();
+        client ??= new IpcClient();
         Assert.True(await client.ConnectAsync(TimeSpan.FromSeconds(5)));
         await waiting;
         return (server, new StreamReader(server), new StreamWriter(server) { AutoFlush = true }, client);
@@ -51,6 +51,36 @@ public class IpcClientTests
             await reader.ReadLineAsync();
             await writer.WriteLineAsync("{\"ok\":true}");
             Assert.True((await next)!.ContainsKey("ok"));
+            // a resposta atrasada que chega depois que o request seguinte começou não é a dele
+            Assert.Null(await client.RequestAsync(new JsonObject { ["cmd"] = "c" }, TimeSpan.FromMilliseconds(300)));
+            await reader.ReadLineAsync();
+            var last = client.RequestAsync(new JsonObject { ["cmd"] = "d" }, TimeSpan.FromSeconds(5));
+            await reader.ReadLineAsync();
+            await writer.WriteLineAsync("{\"late\":2}");
+            await writer.WriteLineAsync("{\"ok\":true}");
+            Assert.True((await last)!.ContainsKey("ok"));
+        }
+    }
+
+    [Fact]
+    public async Task ReconnectOnTheUiThreadKeepsTheNewConnection()
+    {
+        // Como no DomainHost: na thread de tela, o fim do read loop antigo roda depois que o novo stream existe.
+        using var ui = new UiLoop();
+        var (first, second, reader, writer, client) = await ui.Run(async () =>
+        {
+            var (first, _, _, client) = await Connect();
+            var (second, reader, writer, _) = await Connect(client);
+            return (first, second, reader, writer, client);
+        }).Unwrap();
+        using (first) using (second) using (client)
+        {
+            await Task.Delay(300);
+            Assert.True(client.Connected);
+            var reply = client.RequestAsync(new JsonObject { ["cmd"] = "status" }, TimeSpan.FromSeconds(5));
+            await reader.ReadLineAsync();
+            await writer.WriteLineAsync("{\"ok\":true}");
+            Assert.True((await reply)!.ContainsKey("ok"));
         }
     }
 

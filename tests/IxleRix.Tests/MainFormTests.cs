@@ -206,6 +206,20 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void RightClickOnZeroTypesOnlyThePlus()
+    {
+        Ui(() =>
+        {
+            var zero = Descendants<DialKey>(form).Single(k => k.Text == "0");
+            var wndProc = typeof(Control).GetMethod("WndProc", Any)!;
+            // o clique direito como o X o entrega: WM_RBUTTONDOWN e WM_RBUTTONUP
+            foreach (int msg in new[] { 0x204, 0x205 })
+                wndProc.Invoke(zero, [Message.Create(zero.Handle, msg, (IntPtr)(msg == 0x204 ? 2 : 0), (IntPtr)(10 << 16 | 10))]);
+        });
+        Assert.Equal("+", Ui(() => Get<TextBox>("numberBox").Text));
+    }
+
+    [Fact]
     public void CallWithEmptyBoxFillsTheLastOutgoingNumber()
     {
         Ui(() =>

@@ -219,6 +219,20 @@ public class SipEngineTests
     }
 
     [Fact]
+    public async Task AttendedTransferTheTargetCannotAnswerKeepsItsConsultCall()
+    {
+        // A só oferece PCMA e C só aceita PCMU: C recusa o INVITE com Replaces
+        using Phone a = new(5155, s => s.Codecs = new() { "PCMA" }), b = new(5156), c = new(5157, s => { s.AutoAnswer = true; s.Codecs = new() { "PCMU" }; });
+        var (_, atB) = await Connect(a, b);
+        var consult = await b.Run(() => b.Engine.StartConsult(atB, c.Address));
+        await b.Until(() => consult!.State == CallState.Connected && atB.OnHold);
+        var atC = c.Engine.Calls[0];
+        await b.Run(() => b.Engine.CompleteAttendedTransferAsync(atB, consult!));
+        await c.WaitRecord(r => r.Info == "Falha na transferência");
+        Assert.Equal(CallState.Connected, await c.Run(() => atC.State));
+    }
+
+    [Fact]
     public async Task ConferenceJoinsBothCallsAndSplitTakesItApart()
     {
         string folder = Path.Combine(Path.GetTempPath(), "conf" + Guid.NewGuid().ToString("N"));

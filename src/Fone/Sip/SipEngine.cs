@@ -479,11 +479,16 @@ public sealed class SipEngine : IDisposable
         HookCall(call);
         calls.Add(call);
         CallsChanged?.Invoke();
-        call.Media = CreateMedia(call);
-        bool ok = await ua.Answer(uas, call.Media, publicIp);
-        if (ok) OnConnected(call);
+        bool ok;
+        try
+        {
+            call.Media = CreateMedia(call);
+            ok = await ua.Answer(uas, call.Media, publicIp);
+        }
+        catch (Exception ex) { Log("Falha ao atender a transferência: " + ex.Message); ok = false; }
+        // a chamada original só cai quando a nova a substituiu de fato
+        if (ok) { OnConnected(call); Hangup(replaced, "Substituída por transferência"); }
         else End(call, "Falha na transferência", CallKind.Incoming);
-        Hangup(replaced, "Substituída por transferência");
     }
 
     private static string? ReplacesParam(string[] parts, string name)

@@ -55,6 +55,12 @@ internal class FlatButton : Control
         Invalidate();
     }
 
+    /// <summary>Como um botão, só o botão esquerdo clica: o direito fica para o MouseDown (o "+" da tecla 0).</summary>
+    protected override void OnClick(EventArgs e)
+    {
+        if (e is not MouseEventArgs { Button: not MouseButtons.Left }) base.OnClick(e);
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;

@@ -97,7 +97,7 @@ namespace IxleRix.Fone.UI
             search.TextChanged += (_, _) => FillChannels();
             sideTop.Controls.Add(sbox);
             channels = new ChannelList(chat) { Dock = DockStyle.Fill };
-            channels.SelectedIndexChanged += (_, _) => { if (channels.SelectedItem is ChatChannel c) Open(c.Key); };
+            channels.SelectedIndexChanged += (_, _) => { if (channels.SelectedItem is ChatChannel c && c.Key != current) Open(c.Key); };
             side.Controls.Add(channels);
             side.Controls.Add(sideTop);
 
@@ -394,6 +394,8 @@ namespace IxleRix.Fone.UI
             // Nothing is sent without an open conversation, or with both blank text and no
             // attachment.
             if (current == null || (text.Length == 0 && !hasAtt)) return;
+            // A conversa em que a mensagem foi escrita: o usuário pode trocar de canal durante o envio.
+            string canal = current;
             if (_replyTo != null && sticker == null)
             {
                 // A reply is encoded as a quoted first line, for example "> Ana: hello\nmy
@@ -408,7 +410,7 @@ namespace IxleRix.Fone.UI
             sendBtn.Enabled = false; input.ReadOnly = true;
             if (hasAtt)
             {
-                var (fileKey, upErr) = await chat.UploadAsync(_attachData!, _attachName, current);
+                var (fileKey, upErr) = await chat.UploadAsync(_attachData!, _attachName, canal);
                 if (upErr != null)
                 {
                     input.ReadOnly = false; sendBtn.Enabled = true;
@@ -425,7 +427,7 @@ namespace IxleRix.Fone.UI
                 text = text.Length > 0 ? text + "\n" + att : att;
                 ClearAttachment();
             }
-            string? err = await chat.SendAsync(current, text);
+            string? err = await chat.SendAsync(canal, text);
             input.ReadOnly = false; sendBtn.Enabled = true;
             if (err != null) { MessageBox.Show(this, err, "Chat", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             // Text is cleared only after a successful send. A failed send keeps it for another
@@ -533,7 +535,9 @@ namespace IxleRix.Fone.UI
             if (current == null) return;
             try
             {
-                // Each recording gets a unique temp file so repeated recordings never collide.
+                // Each recording gets a unique temp file so repeated recordings never collide. One
+                // still pending is replaced: its file goes first.
+                if (_audioTempFile != null) { try { File.Delete(_audioTempFile); } catch { } }
                 _audioTempFile = Path.Combine(Path.GetTempPath(), $"fentanor_{Guid.NewGuid():N}.wav");
                 _waveIn = new NAudio.Wave.WaveInEvent
                 {
@@ -649,6 +653,7 @@ namespace IxleRix.Fone.UI
             // delete a file still in use here.
             _audioTempFile = null;
             if (current == null || tmp == null) return;
+            string canal = current;
             // Converte WAV → MP3 para reduzir tamanho
             string baseTs = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string fname; byte[] data;
@@ -677,16 +682,16 @@ namespace IxleRix.Fone.UI
             // Below 500 bytes the recording is too short to send and is discarded without a
             // message.
             if (data.Length < 500) return;
-            var (fileKey, upErr) = await chat.UploadAsync(data, fname, current);
+            var (fileKey, upErr) = await chat.UploadAsync(data, fname, canal);
             if (upErr != null)
             {
                 MessageBox.Show(this, "Erro ao enviar áudio: " + upErr, "Chat",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            // Audio is posted as the marker "[audio:name:key]". The result of this send is not
-            // shown to the user.
-            await chat.SendAsync(current, $"[audio:{fname}:{fileKey}]");
+            // Audio is posted as the marker "[audio:name:key]".
+            string? err = await chat.SendAsync(canal, $"[audio:{fname}:{fileKey}]");
+            if (err != null) MessageBox.Show(this, "Erro ao enviar áudio: " + err, "Chat", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 }

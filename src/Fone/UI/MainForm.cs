@@ -112,6 +112,7 @@ sealed class MainForm : Form
     readonly HashSet<int> _noticeSeen = new();
     DateTime lastScheduleDnd = DateTime.MinValue;
     readonly ToolTip noticeTip = new() { IsBalloon = false, ToolTipTitle = "" };
+    readonly ToolTip topTips = new();
 
     public MainForm(string[] args)
     {
@@ -193,7 +194,6 @@ sealed class MainForm : Form
             Glyph = Glyph.Chat, GlyphSize = 13, BaseColor = Theme.Header, ForeColor = Color.White,
             Bounds = new Rectangle(250, 8, 40, 40), Visible = false,
         };
-        var topTips = new ToolTip();
         topTips.SetToolTip(menuBtn, "Menu");
         topTips.SetToolTip(voicemailBtn, "Correio de voz");
         topTips.SetToolTip(chatBtn, "Chat interno");
@@ -1018,7 +1018,10 @@ sealed class MainForm : Form
             settings.WindowY = Top;
         }
         try { Storage.Save("settings.json", settings); }
-        catch { }
+        catch (Exception ex)
+        {
+            tray.ShowBalloonTip(6000, "RalvimexSip Domain", "Não foi possível salvar as configurações: " + ex.Message, ToolTipIcon.Warning);
+        }
     }
 
     public void ShowWindow()
@@ -1261,7 +1264,7 @@ sealed class MainForm : Form
         if (settings.ForwardMode != "Desligado" && settings.ForwardNumber.Length > 0)
             text = "Encaminhando · " + text;
         statusLabel.Text = text;
-        new ToolTip().SetToolTip(statusLabel, text + "\nClique para editar a conta");
+        topTips.SetToolTip(statusLabel, text + "\nClique para editar a conta");
         btnQuickDnd.Checked = settings.DoNotDisturb;
         btnQuickAa.Checked = settings.AutoAnswer;
         UpdateTitle();
