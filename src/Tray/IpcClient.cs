@@ -64,7 +64,10 @@ public sealed class IpcClient : IDisposable
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous);
 
-            using var connectCts = new CancellationTokenSource(timeout);
+            // Dispose (ou um novo ConnectAsync) cancela também a conexão em curso: no Mono ela se completaria
+            // depois, num cliente já descartado.
+            using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            connectCts.CancelAfter(timeout);
             await _stream.ConnectAsync(connectCts.Token);
 
             // leaveOpen keeps the reader from owning the pipe; the stream is disposed separately

@@ -10,17 +10,8 @@ namespace IxleRix.Tests;
 /// A janela principal como o programa a abre (thread STA com laço de mensagens, pasta de
 /// configuração própria, conta local numa porta própria), movida pelo que ela mesma chama.
 /// </summary>
-public sealed class MainFormTests : IDisposable, IClassFixture<MainFormTests.ServiceAttemptsEnd>
+public sealed class MainFormTests : IDisposable
 {
-    /// <summary>
-    /// No fim da classe: as janelas tentam a pipe do serviço (ausente) por até 3 s, e o Mono completa essa
-    /// conexão mesmo depois do Dispose; ela não pode cair no servidor da próxima classe de testes.
-    /// </summary>
-    public sealed class ServiceAttemptsEnd : IDisposable
-    {
-        public void Dispose() => Thread.Sleep(3500);
-    }
-
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static int windows;
     readonly int port = 5290 + windows++;
