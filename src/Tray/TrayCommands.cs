@@ -537,10 +537,10 @@ public static class TrayCommands
                 return;
             }
             uint fields = 0;
-            int? w = (int?)payload["w"]?.GetValue<int>();
-            int? h = (int?)payload["h"]?.GetValue<int>();
-            int? hz = (int?)payload["hz"]?.GetValue<int>();
-            int? orientacao = (int?)payload["orientacao"]?.GetValue<int>();
+            int? w = payload["w"]?.GetValue<int>();
+            int? h = payload["h"]?.GetValue<int>();
+            int? hz = payload["hz"]?.GetValue<int>();
+            int? orientacao = payload["orientacao"]?.GetValue<int>();
             uint atualOr = dm.dmDisplayOrientation;
             uint novaOr = atualOr;
             // Orientation is applied only for values 0 to 3. Any other value, or none, keeps the

@@ -561,7 +561,7 @@ public sealed class SipEngine : IDisposable
             return null;
         }
         string uri;
-        try { uri = BuildUri(number); if (SIPURI.TryParse(uri, out var _) == false) throw new FormatException(); }
+        try { uri = BuildUri(number); if (!SIPURI.TryParse(uri, out _)) throw new FormatException(); }
         catch { Notice?.Invoke("Número ou endereço inválido: " + number); return null; }
 
         if (settings.SingleCallMode && consultOf == null)

@@ -1627,7 +1627,7 @@ sealed class MainForm : Form
             return;
         }
         // During a consultation leg, hang-up cancels the consultation instead of ending the call.
-        if (call.ConsultOf is { Finalized: false } consultee)
+        if (call.ConsultOf is { Finalized: false })
         {
             sip.CancelConsult(call);
             return;
