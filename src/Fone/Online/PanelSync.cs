@@ -124,8 +124,8 @@ public sealed class PanelSync : IDisposable
     /// <summary>O serviço publica o estado da conexão a cada renovação e a cada login/logout.</summary>
     public void ApplyServiceStatus(JsonObject s)
     {
-        bool wasIn = false;
-        try { wasIn = s["logged_in"]?.GetValue<bool>() ?? false; } catch { }
+        bool loggedInNow = false;
+        try { loggedInNow = s["logged_in"]?.GetValue<bool>() ?? false; } catch { }
         string loginNow = Str(s["login"]);
         userName = Str(s["user"]);
         string u = Str(s["url"]);
@@ -149,11 +149,11 @@ public sealed class PanelSync : IDisposable
 
         // O serviço guarda $_SESSION por USUÁRIO: este computador continua
         // logado como faz e derrubaria a sessão da retaguarda desse PC.
-        bool differentLogin = wasIn && loggedIn && loginNow.Length > 0 && login.Length > 0
+        bool differentLogin = loggedInNow && loggedIn && loginNow.Length > 0 && login.Length > 0
             && !string.Equals(loginNow, login, StringComparison.OrdinalIgnoreCase);
         // An empty login while still logged in keeps the previous one. Once logged out, the login
         // is always overwritten, even with empty.
-        if (loginNow.Length > 0 || !wasIn) login = loginNow;
+        if (loginNow.Length > 0 || !loggedInNow) login = loginNow;
         // The previous user's queue, versions and provision are dropped, but the connection stays
         // up and syncing restarts for the new account.
         if (differentLogin)
@@ -166,11 +166,11 @@ public sealed class PanelSync : IDisposable
         }
 
         // No change in connection state: nothing more to announce.
-        if (wasIn == loggedIn)
+        if (loggedInNow == loggedIn)
             return;
-        loggedIn = wasIn;
+        loggedIn = loggedInNow;
 
-        if (wasIn)
+        if (loggedInNow)
         {
             LastError = "";
             Start();
@@ -181,7 +181,7 @@ public sealed class PanelSync : IDisposable
             SessionEnded?.Invoke("Este computador foi desconectado do painel.");
         }
 
-        LoggedInChanged?.Invoke(wasIn);
+        LoggedInChanged?.Invoke(loggedInNow);
         StatusChanged?.Invoke();
     }
 

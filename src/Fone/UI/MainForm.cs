@@ -568,10 +568,10 @@ sealed class MainForm : Form
         micLevel = new LevelBar { Dock = DockStyle.Top, Margin = Padding.Empty };
         spkLevel = new LevelBar { Dock = DockStyle.Top, Margin = Padding.Empty };
 
-        Panel Slider(TrackBar t, LevelBar lk)
+        Panel Slider(TrackBar t, LevelBar level)
         {
             var p = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, 4, 4, 0) };
-            p.Controls.Add(lk);   // level meter below the trackbar
+            p.Controls.Add(level);   // level meter below the trackbar
             p.Controls.Add(t);
             return p;
         }
@@ -1325,11 +1325,11 @@ sealed class MainForm : Form
 
         // keep the selection; when the selected call is gone, prefer a ringing call,
         // then an active one, then the last
-        SipCall? victim = sip.Calls.FirstOrDefault(c => c.Id == selId)
+        SipCall? toSelect = sip.Calls.FirstOrDefault(c => c.Id == selId)
                           ?? sip.Calls.FirstOrDefault(c => c.State == CallState.Incoming)
                           ?? sip.Calls.FirstOrDefault(c => c.State == CallState.Connected && !c.OnHold)
                           ?? sip.Calls.LastOrDefault();
-        if (victim != null) callList.SelectedItem = victim;
+        if (toSelect != null) callList.SelectedItem = toSelect;
         callList.EndUpdate();
 
         // close incoming-call flyouts for calls that ended or are no longer ringing
@@ -1555,9 +1555,9 @@ sealed class MainForm : Form
     {
         // This mirrors the DTMF condition in KeyPressed, so typed and clicked digits behave the
         // same.
-        bool outbound = SelectedCall is { State: CallState.Connected } && !dialMode
+        bool sendsDtmf = SelectedCall is { State: CallState.Connected } && !dialMode
                                 && numberBox.TextLength == 0;
-        if (outbound && "0123456789*#".Contains(e.KeyChar))
+        if (sendsDtmf && "0123456789*#".Contains(e.KeyChar))
         {
             e.Handled = true;
             KeyPressed(e.KeyChar);
@@ -1753,11 +1753,11 @@ sealed class MainForm : Form
     {
         try
         {
-            FlashWindowEx(f.Handle);
+            FlashHandle(f.Handle);
         }
         catch { }
     }
-    static void FlashWindowEx(IntPtr h) => FlashWindow(h, true);
+    static void FlashHandle(IntPtr h) => FlashWindow(h, true);
 
     // ---- history ----
     Contact? SelectedContact => contactList.SelectedItems.Count > 0 ? contactList.SelectedItems[0].Tag as Contact : null;

@@ -107,13 +107,13 @@ internal sealed class TeamPanel : Panel
             // computed here, so changing the row drawing without changing these numbers moves the
             // clickable areas off the dots.
             int aaX = r.Right - list.LogicalToDeviceUnits(8), y = r.Top + list.LogicalToDeviceUnits(29);
-            int clickW = list.LogicalToDeviceUnits(16), gap = list.LogicalToDeviceUnits(28),
+            int clickH = list.LogicalToDeviceUnits(16), slot = list.LogicalToDeviceUnits(28),
                 pad = list.LogicalToDeviceUnits(4);
             // The AA box is the 28-unit slot ending at the right edge minus 8; the DND box is the
             // next slot to its left, a further 4 units over. At 100% scaling on a row whose right
             // edge is 250, AA spans 214–242 and DND spans 182–210.
-            var aaRect = new Rectangle(aaX - gap, y, gap, clickW);
-            var dndRect = new Rectangle(aaX - gap * 2 - pad, y, gap, clickW);
+            var aaRect = new Rectangle(aaX - slot, y, slot, clickH);
+            var dndRect = new Rectangle(aaX - slot * 2 - pad, y, slot, clickH);
             if (aaRect.Contains(e.Location)) AutoAnswerChangeRequested?.Invoke(m.Id, !m.Aa);
             else if (dndRect.Contains(e.Location)) DndChangeRequested?.Invoke(m.Id, !m.Dnd);
         };
@@ -203,18 +203,18 @@ internal sealed class TeamPanel : Panel
         if (user) CollapsedChanged?.Invoke(value);
     }
 
-    public void SetMembers(List<TeamMember> list)
+    public void SetMembers(List<TeamMember> newMembers)
     {
-        members = list;
+        members = newMembers;
         // "Available" counts members who are online, in a call or ringing, so the first figure is
         // the sum of all three; with 3 online, 1 in a call and 2 ringing the text starts "6 online
         // · 2 recebendo".
-        int available = Oc("online") + Oc("em_chamada") + Oc("recebendo");
-        int ringing = Oc("recebendo");
+        int available = CountState("online") + CountState("em_chamada") + CountState("recebendo");
+        int ringing = CountState("recebendo");
         summary.Text = members.Count == 0
             ? "Ninguém nos seus departamentos"
             : $"{available} online" + (ringing > 0 ? $" · {ringing} recebendo" : "")
-              + $" · {Oc("em_chamada")} em ligação · {Oc("dnd")} não perturbe";
+              + $" · {CountState("em_chamada")} em ligação · {CountState("dnd")} não perturbe";
         Fill();
         strip.Invalidate();
     }
@@ -332,5 +332,5 @@ internal sealed class TeamPanel : Panel
         e.Graphics.DrawLine(border, 0, 0, 0, Height);
     }
 
-    private int Oc(string s) => members.Count(m => m.Estado == s);
+    private int CountState(string estado) => members.Count(m => m.Estado == estado);
 }

@@ -76,8 +76,8 @@ internal sealed class DomainHost : IDisposable
             int elevation = 0, len;
             // The token handle comes from the WindowsIdentity and is only valid while the identity
             // is not yet disposed.
-            bool elevated = GetTokenInformation(id.Token, 18 /*TokenElevationType*/, out elevation, 4, out len);
-            return elevated && elevation == 3; // TokenElevationTypeFull
+            bool ok = GetTokenInformation(id.Token, 18 /*TokenElevationType*/, out elevation, 4, out len);
+            return ok && elevation == 3; // TokenElevationTypeFull
         }
         catch { return false; }
     }
