@@ -206,17 +206,21 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void RightClickOnZeroTypesOnlyThePlus()
+    public void QuickLeftClicksTypeEachDigitAndRightClickOnZeroOnlyThePlus()
     {
         Ui(() =>
         {
-            var zero = Descendants<DialKey>(form).Single(k => k.Text == "0");
             var wndProc = typeof(Control).GetMethod("WndProc", Any)!;
-            // o clique direito como o X o entrega: WM_RBUTTONDOWN e WM_RBUTTONUP
-            foreach (int msg in new[] { 0x204, 0x205 })
-                wndProc.Invoke(zero, [Message.Create(zero.Handle, msg, (IntPtr)(msg == 0x204 ? 2 : 0), (IntPtr)(10 << 16 | 10))]);
+            void Send(DialKey key, params int[] msgs)
+            {
+                foreach (int msg in msgs)
+                    wndProc.Invoke(key, [Message.Create(key.Handle, msg, (IntPtr)(msg == 0x201 || msg == 0x203 ? 1 : msg == 0x204 ? 2 : 0), (IntPtr)(10 << 16 | 10))]);
+            }
+            // dois cliques esquerdos rápidos no 2 (o segundo chega como duplo clique), depois o direito no 0
+            Send(Descendants<DialKey>(form).Single(k => k.Text == "2"), 0x201, 0x202, 0x203, 0x202);
+            Send(Descendants<DialKey>(form).Single(k => k.Text == "0"), 0x204, 0x205);
         });
-        Assert.Equal("+", Ui(() => Get<TextBox>("numberBox").Text));
+        Assert.Equal("22+", Ui(() => Get<TextBox>("numberBox").Text));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ internal class FlatButton : Control
     {
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
                  | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
-        SetStyle(ControlStyles.Selectable, false);
+        SetStyle(ControlStyles.Selectable | ControlStyles.StandardClick | ControlStyles.StandardDoubleClick, false);
         TabStop = false;
         ForeColor = Theme.Text;
         Cursor = Cursors.Hand;
@@ -48,17 +48,16 @@ internal class FlatButton : Control
         if (e.Button == MouseButtons.Left) { pressed = true; Invalidate(); }
     }
 
+    /// <summary>
+    /// Como um botão, cada clique esquerdo solto sobre ele é um Click, por mais rápido que venha (sem
+    /// duplo clique); o direito não clica e fica para o MouseDown (o "+" da tecla 0).
+    /// </summary>
     protected override void OnMouseUp(MouseEventArgs e)
     {
         base.OnMouseUp(e);
         pressed = false;
         Invalidate();
-    }
-
-    /// <summary>Como um botão, só o botão esquerdo clica: o direito fica para o MouseDown (o "+" da tecla 0).</summary>
-    protected override void OnClick(EventArgs e)
-    {
-        if (e is not MouseEventArgs { Button: not MouseButtons.Left }) base.OnClick(e);
+        if (e.Button == MouseButtons.Left && ClientRectangle.Contains(e.Location)) OnClick(e);
     }
 
     protected override void OnPaint(PaintEventArgs e)
